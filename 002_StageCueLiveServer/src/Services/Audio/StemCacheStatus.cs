@@ -1,0 +1,4 @@
+namespace StageCueLive.Server.Services.Audio;
+
+/// <summary>What the UI shows for a song's on-demand stem mix (SoundTrackPlayerStudio.md §9.4).</summary>
+public sealed record StemCacheStatus(StemCacheState State, double Progress = 0, string? Error = null);

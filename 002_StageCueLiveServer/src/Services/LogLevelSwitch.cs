@@ -1,0 +1,10 @@
+namespace StageCueLive.Server.Services;
+
+/// <summary>Singleton holding the live minimum log level.</summary>
+public class LogLevelSwitch
+{
+    /// <summary>
+    /// Mutable at runtime; readers see the new level on their next check.
+    /// </summary>
+    public Microsoft.Extensions.Logging.LogLevel Current { get; set; } = Microsoft.Extensions.Logging.LogLevel.Information;
+}

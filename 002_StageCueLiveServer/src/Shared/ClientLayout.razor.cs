@@ -1,0 +1,15 @@
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+
+namespace StageCueLive.Server.Shared;
+
+/// <summary>
+/// Layout that renders only the page body, with no surrounding chrome.
+/// </summary>
+public class ClientLayout : LayoutComponentBase
+{
+    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    {
+        __builder.AddContent(0, Body);
+    }
+}
