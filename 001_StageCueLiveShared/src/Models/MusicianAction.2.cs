@@ -1,8 +1,7 @@
 namespace StageCueLive.Shared.Models;
 
-public class MusicianAction
+public partial class MusicianAction
 {
-    public Guid MusicianId { get; set; }
     public Guid SongPartId { get; set; }
     /// <summary>
     /// Cue content for one musician in one part.

@@ -1,6 +1,6 @@
 namespace StageCueLive.Shared.Models;
 
-public class MusicianAction
+public partial class MusicianAction
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     /// <summary>

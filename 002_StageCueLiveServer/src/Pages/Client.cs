@@ -253,7 +253,7 @@ public class Client : ComponentBase, IAsyncDisposable
             _ = InvokeAsync(StateHasChanged);
         });
 
-        _connection.Reconnecting += _ =>
+        _connection.Reconnecting += error =>
         {
             _connected = false;
             _ = InvokeAsync(StateHasChanged);

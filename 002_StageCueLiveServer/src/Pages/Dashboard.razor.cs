@@ -62,7 +62,7 @@ public partial class Dashboard : IDisposable
     // wherever the operator clicks ahead to next. CurrentSong itself (the panel's own browse pointer) is still
     // what the transport buttons operate on.
     private Song? DisplayedSong =>
-        Playback.State != TransportPlaybackState.Playing
+        Playback.State != SongPlaybackState.Playing
             ? CurrentSong
             : OrderedSongs.FirstOrDefault(s => s.Id == Store.Current.CurrentSongId) ?? CurrentSong;
 
@@ -94,7 +94,8 @@ public partial class Dashboard : IDisposable
             Store.Current.BrowsingTriggerSequence,
             CurrentSong is not null,
             CurrentSong?.DurationSeconds,
-            CurrentSong?.Parts.Any() == true);
+            CurrentSong?.Parts.Any() == true,
+            suppressAutoStart: true);
     }
 
     protected override void OnInitialized()

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using StageCueLive.Shared.Models;
-using StageCueLive.Shared.Services;
 using StageCueLive.Server.Services;
 using StageCueLive.Server.Services.Audio;
 using StageCueLive.Server.Services.Midi;
@@ -53,14 +52,14 @@ public partial class Musicians : ComponentBase
     {
         foreach (var role in Enum.GetValues<MusicianRole>())
         {
-            if (role == MusicianRole.FohLegacy && current != MusicianRole.FohLegacy)
+            if (role == MusicianRole.FOH && current != MusicianRole.FOH)
                 continue;
             yield return role;
         }
     }
 
     private static string RoleLabel(MusicianRole role) =>
-        role == MusicianRole.FohLegacy ? "FOH (legacy)" : role.ToString();
+        role == MusicianRole.FOH ? "FOH (legacy)" : role.ToString();
 
     private void ToggleOscPanel(Guid musicianId) =>
         _oscPanelOpenFor = _oscPanelOpenFor == musicianId ? null : musicianId;

@@ -169,7 +169,8 @@ public class Setlists : ComponentBase
         Store.Current.ActiveSetlistId = setlist.Id;
         // The cue goes to the song with the lowest Order value, not the first in list order; an
         // empty setlist passes null.
-        Store.Current.TriggerSong(setlist.Songs.OrderBy(s => s.Order).FirstOrDefault()?.Id);
+        var first = setlist.Songs.OrderBy(s => s.Order).FirstOrDefault();
+        Store.Current.TriggerSong(first?.Id, first?.Parts.OrderBy(p => p.Order).FirstOrDefault()?.Id);
         PersistChange();
     }
 

@@ -10,7 +10,7 @@ public static class AppDataPaths
     public static string GetDataDirectory()
     {
         // %LocalAppData%\StageCueLive, created if missing.
-        string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "StageCueLive");
+        string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "StageCueLive");
         Directory.CreateDirectory(root);
         return root;
     }

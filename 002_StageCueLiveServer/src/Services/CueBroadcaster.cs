@@ -195,7 +195,7 @@ public class CueBroadcaster
 
         foreach (var musicianCue in cue.Cues)
         {
-            if (musicianCue.ActionType != ActionType.Midi)
+            if (musicianCue.ActionType != ActionType.SendMidiViaOsc)
                 continue;
 
             // Skip musicians/parts with incomplete MIDI data; this avoids spurious sends.
@@ -308,7 +308,7 @@ public class CueBroadcaster
         {
             // Only cues marked ServerOutput take this path; Midi cues go through OSC, so each cue
             // is sent by at most one route.
-            if (musicianCue.ActionType != ActionType.ServerOutput)
+            if (musicianCue.ActionType != ActionType.SendMidiViaServerOutput)
                 continue;
 
             // Same skip-on-incomplete guard as SendMidiViaOscCuesAsync above.

@@ -258,7 +258,7 @@ public static class PreShowCheck
         //      never reaches its device.
         var midiProblems = items.Count;
         foreach (var group in cues
-            .Where(c => c.cue.ActionType == ActionType.Midi)
+            .Where(c => c.cue.ActionType == ActionType.SendMidiViaServerOutput)
             .GroupBy(c => c.m))
         {
             var m = group.Key;
@@ -272,7 +272,7 @@ public static class PreShowCheck
             }
         }
         foreach (var group in cues
-            .Where(c => c.cue.ActionType == ActionType.MidiViaOsc)
+            .Where(c => c.cue.ActionType == ActionType.SendMidiViaOsc)
             .GroupBy(c => c.m))
         {
             var m = group.Key;
@@ -285,7 +285,7 @@ public static class PreShowCheck
                     "/musicians", "Musicians"));
             }
         }
-        var midiCueCount = cues.Count(c => c.cue.ActionType is ActionType.Midi or ActionType.MidiViaOsc);
+        var midiCueCount = cues.Count(c => c.cue.ActionType is ActionType.SendMidiViaServerOutput or ActionType.SendMidiViaOsc);
         // items.Count was taken just before the MIDI and OSC loops, so an unchanged count means
         // neither loop added anything; the Ok line appears only when there are MIDI cues at all.
         if (midiCueCount > 0 && items.Count == midiProblems)
@@ -296,7 +296,7 @@ public static class PreShowCheck
 
         // ---- Tablets: only for musicians that actually show something.
         var tabletMusicians = cues
-            .Where(c => !c.song.IsBreak && c.cue.ActionType is ActionType.OpenPdf or ActionType.OpenTrumpetScore)
+            .Where(c => !c.song.IsBreak && c.cue.ActionType is ActionType.OpenPdf or ActionType.SendMidi)
             .Select(c => c.m).Distinct().ToList();
         var offline = tabletMusicians.Where(m => !env.TabletConnected(m)).Select(m => m.Name).ToList();
         if (offline.Count > 0)

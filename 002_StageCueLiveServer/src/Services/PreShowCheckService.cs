@@ -47,7 +47,7 @@ public sealed class PreShowCheckService
                 ? "The audio engine isn't running: " + error
                 : "The audio engine is starting.";
         }
-        else if (device.State != DeviceState.Open)
+        else if (device.State != DeviceState.Running)
         {
             audioProblem = device.Error is { } deviceError
                 ? "The audio interface isn't running: " + deviceError
@@ -56,14 +56,14 @@ public sealed class PreShowCheckService
 
         var environment = new PreShowEnvironment(
             AudioEnabled: _store.Current.AudioSettings.Enabled,
-            AudioProblem: audioProblem,
-            DeviceDescription: $"{device.DeviceName}, {device.SampleRate} Hz, {device.OutputNames.Count} outputs",
-            DeviceOutputCount: device.OutputNames.Count,
-            BuiltInSongProblem: _builtIn.WhyNotReady,
+            AudioDeviceProblem: audioProblem,
+            AudioDeviceDescription: $"{device.DeviceName}, {device.SampleRate} Hz, {device.OutputNames.Count} outputs",
+            DeviceOutputs: device.OutputNames.Count,
+            SongAudioProblem: _builtIn.WhyNotReady,
             PdfExists: PdfExists,
-            IsMusicianConnected: musician => _clients.ConnectedClients.Any(c => c.DisplayName == $"{musician.Name} ({musician.Role})"),
-            IsNamedMidiPortOpen: _midiOutput.IsNamedDeviceOpen,
-            DescribeMidiPortProblem: _midiOutput.DescribeNamedDeviceProblem);
+            TabletConnected: musician => _clients.ConnectedClients.Any(c => c.DisplayName == $"{musician.Name} ({musician.Role})"),
+            MidiDeviceOpen: _midiOutput.IsNamedDeviceOpen,
+            MidiDeviceProblem: _midiOutput.DescribeNamedDeviceProblem);
 
         return PreShowCheck.Run(_store.Current, environment);
     }

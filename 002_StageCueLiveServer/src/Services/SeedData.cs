@@ -9,11 +9,11 @@ internal static class SeedData
 {
     public static AppData CreateExampleAppData()
     {
-        var alex = new Musician { Name = "Alex", Role = MusicianRole.Vocalist };
-        var sam = new Musician { Name = "Sam", Role = MusicianRole.Guitarist };
-        var jamie = new Musician { Name = "Jamie", Role = MusicianRole.Guitarist };
-        var jess = new Musician { Name = "Jess", Role = MusicianRole.Drummer };
-        var jordan = new Musician { Name = "Jordan", Role = MusicianRole.Other };
+        var alex = new Musician { Name = "Alex", Role = MusicianRole.Vocals };
+        var sam = new Musician { Name = "Sam", Role = MusicianRole.Guitar };
+        var jamie = new Musician { Name = "Jamie", Role = MusicianRole.Guitar };
+        var jess = new Musician { Name = "Jess", Role = MusicianRole.Drums };
+        var jordan = new Musician { Name = "Jordan", Role = MusicianRole.Keys };
 
         var musicians = new List<Musician> { alex, sam, jamie, jess, jordan };
 
@@ -36,14 +36,14 @@ internal static class SeedData
         var vocalsPdf = new MusicianAction
         {
             MusicianId = vocalist.Id,
-            ActionType = ActionType.DisplayPdf,
+            ActionType = ActionType.OpenPdf,
             PdfPath = "example-song-lyrics.pdf"
         };
 
         var guitarPdf = new MusicianAction
         {
             MusicianId = guitarist.Id,
-            ActionType = ActionType.DisplayPdf,
+            ActionType = ActionType.OpenPdf,
             PdfPath = "example-song-guitar-chords.pdf"
         };
 

@@ -33,10 +33,10 @@ public class CueEditor : ComponentBase
     /// here - it's the empty option, and picking it removes the cue.</summary>
     private static readonly ActionType[] AvailableActionTypes =
     [
-        ActionType.ShowPdf,
-        ActionType.NextPage,
-        ActionType.Blank,
-        ActionType.HideScore,
+        ActionType.OpenPdf,
+        ActionType.SendMidi,
+        ActionType.SendMidiViaOsc,
+        ActionType.SendMidiViaServerOutput,
     ];
 
     private ElementReference _root;
@@ -132,7 +132,7 @@ public class CueEditor : ComponentBase
         MusicianAction? action = Action;
         if (action != null)
         {
-            if (action.ActionType == ActionType.ShowPdf)
+            if (action.ActionType == ActionType.OpenPdf)
             {
                 builder.AddMarkupContent(39, "<label class=\"field-label\">PDF</label> ");
                 builder.OpenElement(40, "div");

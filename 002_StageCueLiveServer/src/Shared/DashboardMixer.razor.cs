@@ -180,7 +180,7 @@ public class DashboardMixer : ComponentBase, IDisposable
         }
 
         // The summed output: the floor unless the device is playing and has reported peaks.
-        float masterTarget = Engine.DeviceStatus.State == DeviceState.Playing
+        float masterTarget = Engine.DeviceStatus.State == DeviceState.Running
             && Engine.Meters?.PeakDb is { Length: > 0 } peaks
                 ? peaks.Max()
                 : FloorDb;

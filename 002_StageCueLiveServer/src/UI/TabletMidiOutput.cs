@@ -178,7 +178,7 @@ public sealed class TabletMidiOutput : IAsyncDisposable
             return;
         }
 
-        if (cue == null || cue.ActionType != ActionType.Midi)
+        if (cue == null || cue.ActionType != ActionType.SendMidi)
         {
             return;
         }

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 using StageCueLive.AudioEngine.Core;
+using StageCueLive.AudioEngine.Decoding;
 using StageCueLive.AudioEngine.Protocol;
 
 namespace StageCueLive.AudioEngine.Host;

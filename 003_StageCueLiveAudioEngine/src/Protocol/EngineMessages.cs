@@ -17,10 +17,10 @@ public sealed record DeviceStatusEvent(
 }
 
 public sealed record SongLoadStateEvent(
-    Guid SongId, SongLoadState State, double LengthSeconds, string? Error) : EngineMessage;
+    Guid SongId, SongLoadState State, double LengthSeconds, string? Error = null) : EngineMessage;
 
 public sealed record TransportEvent(
-    Guid? SongId, bool Playing, double PositionSeconds, bool Ended, Guid? SeguedFrom = null) : EngineMessage;
+    Guid? SongId, bool Playing, double PositionSeconds, bool Ended = false, Guid? SeguedFrom = null) : EngineMessage;
 
 public sealed record TrackMetersEvent(
     Guid SongId, IReadOnlyDictionary<Guid, float> PeakDb) : EngineMessage;

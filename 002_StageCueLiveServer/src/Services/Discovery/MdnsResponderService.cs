@@ -11,13 +11,15 @@ public class MdnsResponderService : BackgroundService
     /// </summary>
     private const string HostName = "stagecuelive.local";
     private const int MdnsPort = 5353;
-    private static readonly IPAddress MulticastAddress = IPAddress.Parse("224.0.0.251");
+    private readonly IPAddress MulticastAddress;
 
     private readonly ILogger<MdnsResponderService> _logger;
 
-    public MdnsResponderService(ILogger<MdnsResponderService> logger)
+    /// <summary>The "Mdns:MulticastAddress" setting can point the responder at this machine for a test run.</summary>
+    public MdnsResponderService(ILogger<MdnsResponderService> logger, IConfiguration configuration)
     {
         _logger = logger;
+        MulticastAddress = IPAddress.Parse(configuration["Mdns:MulticastAddress"] ?? "224.0.0.251");
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)

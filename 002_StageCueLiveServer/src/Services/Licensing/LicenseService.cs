@@ -62,6 +62,9 @@ public class LicenseService
 
     private DateTime? VerifiedExpiryUtc => VerifiedPayload?.ExpiresUtc;
 
+    /// <summary>A key is entered and verifies against the public key.</summary>
+    public bool HasValidKey => VerifiedPayload is not null;
+
     public bool CanEdit
     {
         // Uses the live UTC clock, so the value can change between two reads without any change to
@@ -107,8 +110,8 @@ public class LicenseService
         LastMessage = check switch
         {
             LicenseKeyCheck.Valid => $"Verified - licensed to {payload!.CustomerRef}, valid until {payload.ExpiresUtc:yyyy-MM-dd}.",
-            LicenseKeyCheck.Malformed => "This key could not be verified: it is not complete or has been altered. Copy the whole key again, without extra text.",
-            LicenseKeyCheck.InvalidPublicKey => "This copy of Stage Cue Live has an invalid license public key, so it cannot verify keys.",
+            LicenseKeyCheck.BadFormat => "This key could not be verified: it is not complete or has been altered. Copy the whole key again, without extra text.",
+            LicenseKeyCheck.BadPublicKey => "This copy of Stage Cue Live has an invalid license public key, so it cannot verify keys.",
             LicenseKeyCheck.SignatureMismatch => $"This key was not signed for this copy of Stage Cue Live. Either the key is damaged, or it was made with a different keypair than the public key built into this version (its fingerprint is {PublicKeyFingerprint}). The generator's Signing keys tab must show the same code.",
             _ => "This key could not be verified. Double-check it was copied in full, or contact whoever issued it.",
         };

@@ -101,7 +101,7 @@ public class DemoSetlistService
                 pdfFileNames[musician.Id] = await _pdfStorage.SavePdfAsync(musician.Name, title, resource, pdf, cancellationToken);
             }
 
-            // Give every musician the AutoFollowPerformer action on every part.
+            // Give every musician their copy of the chart on every part.
             int partIndex = 0;
             foreach (var partName in PartNames)
             {
@@ -110,7 +110,7 @@ public class DemoSetlistService
                     part.MusicianActions.Add(new MusicianAction
                     {
                         MusicianId = musician.Id,
-                        ActionType = ActionType.AutoFollowPerformer,
+                        ActionType = ActionType.OpenPdf,
                         PdfPath = pdfFileNames[musician.Id],
                     });
                 song.Parts.Add(part);

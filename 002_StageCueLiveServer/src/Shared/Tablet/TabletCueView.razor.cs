@@ -145,7 +145,7 @@ public sealed class TabletCueView : ComponentBase, IAsyncDisposable
             return;
         }
 
-        if (MyCue.ActionType == ActionType.Pdf && !string.IsNullOrWhiteSpace(MyCue.PdfPath))
+        if (MyCue.ActionType == ActionType.OpenPdf && !string.IsNullOrWhiteSpace(MyCue.PdfPath))
         {
             if (PdfFileExists)
             {
@@ -165,7 +165,7 @@ public sealed class TabletCueView : ComponentBase, IAsyncDisposable
             return;
         }
 
-        if (MyCue.ActionType == ActionType.Midi)
+        if (MyCue.ActionType == ActionType.SendMidi)
         {
             var label = TabletMidiOutput.CommandLabel(MyCue.MidiCommand);
             builder.OpenElement(25, "div");
@@ -200,7 +200,7 @@ public sealed class TabletCueView : ComponentBase, IAsyncDisposable
             return;
         }
 
-        if (MyCue.ActionType == ActionType.Osc)
+        if (MyCue.ActionType == ActionType.SendMidiViaOsc)
         {
             builder.OpenElement(41, "div");
             builder.AddAttribute(42, "class", "client-waiting");
@@ -215,7 +215,7 @@ public sealed class TabletCueView : ComponentBase, IAsyncDisposable
             return;
         }
 
-        if (MyCue.ActionType == ActionType.ServerMidi)
+        if (MyCue.ActionType == ActionType.SendMidiViaServerOutput)
         {
             builder.OpenElement(47, "div");
             builder.AddAttribute(48, "class", "client-waiting");
@@ -247,7 +247,7 @@ public sealed class TabletCueView : ComponentBase, IAsyncDisposable
 
         // Mirrors the rendering conditions, so a PDF is sent only when the container element was
         // actually rendered.
-        var hasPdf = MyCue?.ActionType == ActionType.Pdf
+        var hasPdf = MyCue?.ActionType == ActionType.OpenPdf
                      && !string.IsNullOrWhiteSpace(MyCue.PdfPath)
                      && PdfFileExists;
         var targetUrl = hasPdf ? PdfUrl : null;

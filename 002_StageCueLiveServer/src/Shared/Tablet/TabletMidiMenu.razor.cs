@@ -135,7 +135,7 @@ public class TabletMidiMenu : ComponentBase
     private async Task FindAsync()
     {
         // Called from a click, so it's allowed to ask for real.
-        await Midi.RequestOutputsAsync(requestPermission: true);
+        await Midi.RequestOutputsAsync(persistSelection: true);
         // OnSelected is raised after a search even when nothing was picked, so the page redraws
         // with the new list or problem text.
         await OnSelected.InvokeAsync();

@@ -1,0 +1,9 @@
+namespace StageCueLive.Server.Services.Licensing;
+
+public enum LicenseNoticeLevel
+{
+    None,
+    Warning,
+    Critical,
+    Locked
+}

@@ -1,0 +1,8 @@
+namespace StageCueLive.Server.Services;
+
+public enum SongPlaybackState
+{
+    Stopped,
+    Playing,
+    Paused
+}

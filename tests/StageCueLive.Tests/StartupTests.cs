@@ -1,0 +1,23 @@
+using System.Net;
+using StageCueLive.Server.Services.Audio;
+
+namespace StageCueLive.Tests;
+
+[Collection("Program")]
+public sealed class StartupTests(ServerFixture server)
+{
+    [Fact]
+    public async Task Server_serves_pages_keeps_its_data_files_and_connects_the_engine()
+    {
+        var client = server.CreateClient(new() { AllowAutoRedirect = false });
+
+        var settings = await client.GetAsync("/settings");
+        Assert.Equal(HttpStatusCode.OK, settings.StatusCode);
+        Assert.Contains("Settings", await settings.Content.ReadAsStringAsync());
+        Assert.True(File.Exists(Path.Combine(ServerFixture.DataDirectory, "appdata.json")));
+        Assert.True(File.Exists(Path.Combine(ServerFixture.DataDirectory, "license-state.json")));
+
+        var engine = server.Get<AudioEngineClient>();
+        Assert.True(await ServerFixture.Eventually(() => engine.State == EngineConnectionState.Connected, 20), engine.LastError);
+    }
+}
