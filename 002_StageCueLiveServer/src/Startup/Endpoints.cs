@@ -58,7 +58,7 @@ namespace StageCueLive.Server.Startup
                     // The cancellation token stops the save when the client drops the upload
                     // partway.
                     var (id, info) = await stems.SaveUploadAsync(name, context.Request.Body, context.RequestAborted);
-                    return Results.Ok(new { id, channels = info.Channels, sampleRate = info.SampleRate, lengthSeconds = info.LengthSeconds });
+                    return Results.Ok(new { fileId = id, channels = info.Channels, sampleRate = info.SampleRate, lengthSeconds = info.LengthSeconds });
                 }
                 catch (InvalidDataException ex)
                 {

@@ -24,13 +24,13 @@ public static class AudioDevices
             {
                 if (name == openAsioName)
                 {
-                    devices.Add(new AudioDeviceInfo(Asio, name, openAsioOutputs, ""));
+                    devices.Add(new AudioDeviceInfo(Asio, name, openAsioOutputs, null!));
                     continue;
                 }
                 try
                 {
                     using var asio = new AsioOut(name);
-                    devices.Add(new AudioDeviceInfo(Asio, name, asio.DriverOutputChannelCount, ""));
+                    devices.Add(new AudioDeviceInfo(Asio, name, asio.DriverOutputChannelCount, null!));
                 }
                 catch (Exception e) { devices.Add(new AudioDeviceInfo(Asio, name, 0, e.Message)); }
             }
@@ -40,7 +40,7 @@ public static class AudioDevices
         if (!OperatingSystem.IsWindows())
         {
             // No Windows audio here: the stand-in output takes its place.
-            devices.Add(new AudioDeviceInfo(Wasapi, StandInOutput.DeviceName, StandInOutput.OutputCount, ""));
+            devices.Add(new AudioDeviceInfo(Wasapi, StandInOutput.DeviceName, StandInOutput.OutputCount, null!));
             return devices;
         }
         try
@@ -48,7 +48,7 @@ public static class AudioDevices
             using var enumerator = new MMDeviceEnumerator();
             foreach (var device in enumerator.EnumerateAudioEndPoints(DataFlow.Render, NAudio.CoreAudioApi.DeviceState.Active))
                 devices.Add(new AudioDeviceInfo(Wasapi, device.FriendlyName,
-                    device.AudioClient.MixFormat.Channels, ""));
+                    device.AudioClient.MixFormat.Channels, null!));
         }
         catch (Exception e) { devices.Add(new AudioDeviceInfo(Wasapi, "", 0, e.Message)); }
         return devices;

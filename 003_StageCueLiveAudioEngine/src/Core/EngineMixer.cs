@@ -159,8 +159,10 @@ public sealed class EngineMixer : ISampleProvider
     {
         var callbackStart = Stopwatch.GetTimestamp();
         var frames = count / channels;
-        // Pings and tracks add into the buffer, so it must start at zero every callback.
-        Array.Clear(buffer, offset, count);   // ISampleProvider: discard stale content
+        // Pings and tracks add into the buffer, so it must start at zero every callback. Cleared
+        // through a span: NAudio passes a byte buffer viewed as float[], which Array.Clear would
+        // clear only a quarter of.
+        buffer.AsSpan(offset, count).Clear();   // ISampleProvider: discard stale content
 
         ApplyTransportRequests();
         if (_playing && _song is { } song)

@@ -170,13 +170,18 @@ public sealed class StemLibrary : BackgroundService
             _logger.LogInformation("Stem {Id} prepared for {Rate} Hz", fileId, rate);
             Changed?.Invoke();
         }
-        catch (OperationCanceledException) { File.Delete(temp); }
+        catch (OperationCanceledException) { DeleteQuietly(temp); }
         catch (Exception e)
         {
-            File.Delete(temp);
+            DeleteQuietly(temp);
             _logger.LogWarning("Could not prepare stem {Id}: {Message}", fileId, e.Message);
             SetStatus(fileId, rate, new StemCacheStatus(StemCacheState.Failed, 0, e.Message));
         }
+    }
+
+    private static void DeleteQuietly(string path)
+    {
+        try { File.Delete(path); } catch (IOException) { }
     }
 
     private void QueueMissing()
