@@ -59,6 +59,8 @@ builder.Services.AddStageCueLiveServices(builder.Configuration);
 
 var app = builder.Build();
 app.RunStartupMigrations(logLevelSwitch);
+// Cues go out over the hub, OSC and MIDI from the start, not only once a tablet page opens.
+app.Services.GetRequiredService<CueBroadcaster>();
 app.UseStageCueLiveStaticFiles();
 app.UseRouting();
 app.MapStaticAssets();
