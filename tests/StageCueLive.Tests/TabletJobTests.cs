@@ -27,6 +27,7 @@ public sealed class TabletJobTests(ServerFixture server)
     public async Task A_tablet_registers_on_the_hub_gets_every_live_cue_and_is_forgotten_on_disconnect()
     {
         var (song, verse, chorus) = LiveSong(new SongPart { Name = "Verse", Order = 0 }, new SongPart { Name = "Chorus", Order = 1 });
+        server.Store.Current.TriggerSong(song.Id, chorus.Id);
         var received = new List<CurrentCue?>();
         var connection = new HubConnectionBuilder()
             .WithUrl(new Uri(server.Server.BaseAddress, "/hubs/stagecue"), options =>
@@ -41,6 +42,7 @@ public sealed class TabletJobTests(ServerFixture server)
 
         var clients = server.Get<ConnectedClientsTracker>();
         Assert.Contains(new ConnectedClient("Kim (Keys)", MusicianRole.Keys), clients.ConnectedClients);
+        Assert.True(await ServerFixture.Eventually(() => Last()?.PartName == "Chorus"));   // the live cue, on registering
 
         server.Store.Current.TriggerSong(song.Id, verse.Id);
         server.Store.NotifyChanged();

@@ -6,12 +6,15 @@ namespace StageCueLive.Server.Hubs;
 
 /// <summary>
 /// The tablets' hub at /hubs/stagecue. CueBroadcaster sends CurrentCueChanged to every connection;
-/// a tablet says who it is with RegisterClient.
+/// a tablet says who it is with RegisterClient and is sent the live cue right away.
 /// </summary>
-public sealed class StageCueHub(ConnectedClientsTracker clients) : Hub
+public sealed class StageCueHub(ConnectedClientsTracker clients, CueBroadcaster broadcaster) : Hub
 {
-    public void RegisterClient(string label, string? role) =>
+    public Task RegisterClient(string label, string? role)
+    {
         clients.Add(Context.ConnectionId, label, Enum.TryParse<MusicianRole>(role, out var parsed) ? parsed : null);
+        return Clients.Caller.SendAsync("CurrentCueChanged", broadcaster.BuildCurrentCue());
+    }
 
     public override Task OnDisconnectedAsync(Exception? exception)
     {

@@ -8,7 +8,7 @@ export async function renderPdf(containerId, url) {
     if (!container) return;
     container.replaceChildren();
     try {
-        const pdf = await pdfjs.getDocument(url).promise;
+        const pdf = await pdfjs.getDocument({ url }).promise;
         for (let number = 1; number <= pdf.numPages; number++) {
             const page = await pdf.getPage(number);
             const width = container.clientWidth || window.innerWidth;
