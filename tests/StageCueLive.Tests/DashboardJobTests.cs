@@ -75,6 +75,7 @@ public sealed class DashboardJobTests(ServerFixture server)
         Assert.Contains(songs[0].Title, html);
 
         // A blank data set with the guide not done: the Dashboard sends it to /welcome.
+        File.Delete(Path.Combine(ServerFixture.DataDirectory, "setup-wizard-done.flag"));
         var store = server.Store;
         var saved = store.Current;
         store.ReplaceData(new AppData());
