@@ -9,8 +9,6 @@ public readonly struct FourBitNumber(byte value)
     public static implicit operator byte(FourBitNumber number) => number._value;
     public static explicit operator FourBitNumber(byte value) =>
         value <= 15 ? new FourBitNumber(value) : throw new ArgumentOutOfRangeException(nameof(value));
-
-    public override string ToString() => _value.ToString();
 }
 
 /// <summary>A MIDI data byte, 0 to 127.</summary>
@@ -21,6 +19,4 @@ public readonly struct SevenBitNumber(byte value)
     public static implicit operator byte(SevenBitNumber number) => number._value;
     public static explicit operator SevenBitNumber(byte value) =>
         value <= 127 ? new SevenBitNumber(value) : throw new ArgumentOutOfRangeException(nameof(value));
-
-    public override string ToString() => _value.ToString();
 }

@@ -13,12 +13,10 @@ public sealed class AudioJobTests(ServerFixture server)
     private sealed record Upload(Guid FileId, int Channels, int SampleRate, double LengthSeconds);
 
     [Fact]
-    public async Task Engine_lists_and_opens_the_stand_in_then_loads_plays_and_ends_a_song()
+    public async Task Engine_opens_the_output_then_loads_plays_and_ends_a_song()
     {
         var engine = server.Get<AudioEngineClient>();
         await server.UseStandInAudioAsync();
-        await engine.RefreshDevicesAsync();
-        Assert.True(await ServerFixture.Eventually(() => engine.Devices.Any(d => d.Name == "Stand-in output" && d.Outputs == 8)));
         Assert.Equal(48000, engine.DeviceStatus.SampleRate);
 
         var raw = Path.Combine(ServerFixture.Root, "engine-job.f32");

@@ -76,7 +76,7 @@ public sealed class DashboardJobTests(ServerFixture server)
 
         // A blank data set with the guide not done: the Dashboard sends it to /welcome.
         File.Delete(Path.Combine(ServerFixture.DataDirectory, "setup-wizard-done.flag"));
-        var store = server.Store;
+        var store = server.Get<JsonFileAppDataStore>();
         var saved = store.Current;
         store.ReplaceData(new AppData());
         try

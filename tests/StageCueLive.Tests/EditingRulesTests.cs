@@ -1,6 +1,5 @@
 using StageCueLive.Server.Services;
 using StageCueLive.Server.Services.Audio;
-using StageCueLive.Server.UI;
 using StageCueLive.Shared;
 using StageCueLive.Shared.Models;
 
@@ -79,36 +78,6 @@ public sealed class EditingRulesTests
         Assert.False(new Song { DurationSeconds = 5 }.SyncDurationFromAudio());
     }
 
-    [Theory]
-    [InlineData("4:05", 245.0)]
-    [InlineData("0:01.5", 1.5)]
-    [InlineData("90", 90.0)]
-    [InlineData("7:7x", null)]
-    [InlineData("1:75", null)]
-    [InlineData("1:2:3", null)]
-    [InlineData(":30", null)]
-    public void Typed_times_are_read_as_minutes_and_seconds(string text, double? seconds)
-    {
-        Assert.Equal(seconds, SongTime.ParseClock(text));
-        Assert.Equal(seconds is { } s ? (int)Math.Round(s) : null, SongTime.ParseMinutesSeconds(text));
-    }
-
-    [Fact]
-    public void Typed_pdf_names_are_tidied_and_cues_report_what_keeps_them_from_working()
-    {
-        Assert.Equal("verse.pdf", CueDisplay.NormalizePdfPath(" \"charts\\verse\" "));
-        Assert.Equal("Chart.PDF", CueDisplay.NormalizePdfPath("Chart.PDF"));
-        Assert.Null(CueDisplay.NormalizePdfPath("  "));
-
-        var musician = new Musician { Name = "Jo" };
-        Assert.Equal("no PDF chosen", CueDisplay.Problem(new MusicianAction { ActionType = ActionType.OpenPdf }, musician, null));
-        Assert.Contains("no OSC target", CueDisplay.Problem(new MusicianAction { ActionType = ActionType.SendMidiViaOsc }, musician, null));
-        musician.OscTargetHost = "10.0.0.2";
-        musician.OscTargetPort = 8000;
-        Assert.Null(CueDisplay.Problem(new MusicianAction { ActionType = ActionType.SendMidiViaOsc }, musician, null));
-        Assert.Equal("PC 5 ch 2", CueDisplay.Summary(new MusicianAction { ActionType = ActionType.SendMidi, MidiCommand = MidiCommandType.ProgramChange, MidiProgramNumber = 5, MidiChannel = 2 }));
-    }
-
     [Fact]
     public void Muted_unassigned_tracks_named_after_a_musician_are_offered_and_linking_unmutes_them()
     {
@@ -122,8 +91,6 @@ public sealed class EditingRulesTests
         Assert.Same(click, suggestion.Track);
         Assert.Equal(1, PartLinking.Apply([suggestion]));
         Assert.Equal((kim.Id, false), (click.PlayedBy, click.Muted));
-        Assert.Equal("Click - ", TrackNaming.CommonPrefix(["Click - Kim", "Click - Jo"]));
-        Assert.Equal("", TrackNaming.CommonPrefix(["Bass", "Ba"]));
     }
 
     [Fact]

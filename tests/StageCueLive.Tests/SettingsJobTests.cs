@@ -50,7 +50,7 @@ public sealed class SettingsJobTests(ServerFixture server)
     public void A_file_that_is_not_a_backup_is_refused_and_nothing_changes()
     {
         var backup = server.Get<BackupService>();
-        var before = server.Store.SerializeCurrent();
+        var before = server.Get<JsonFileAppDataStore>().SerializeCurrent();
 
         var notZip = Assert.Throws<InvalidDataException>(() => backup.Restore(new MemoryStream("hello"u8.ToArray())));
         Assert.Contains("not a zip file", notZip.Message);
@@ -59,7 +59,7 @@ public sealed class SettingsJobTests(ServerFixture server)
             archive.CreateEntry("other.txt");
         zip.Position = 0;
         Assert.Contains("no appdata.json", Assert.Throws<InvalidDataException>(() => backup.Restore(zip)).Message);
-        Assert.Equal(before, server.Store.SerializeCurrent());
+        Assert.Equal(before, server.Get<JsonFileAppDataStore>().SerializeCurrent());
     }
 
     [Fact]

@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.SignalR.Client;
 using StageCueLive.Server.Services;
 using StageCueLive.Server.Services.Connections;
 using StageCueLive.Server.Services.Osc;
+using StageCueLive.Server.Services.TabletSetup;
 using StageCueLive.Shared.Models;
 using StageCueLive.Shared.Realtime;
 
@@ -114,6 +115,8 @@ public sealed class TabletJobTests(ServerFixture server)
         Assert.Contains("Who are you?", await client.GetStringAsync("/client"));
         var trust = await client.GetStringAsync("/trust");
         Assert.Contains("/cert", trust);
-        Assert.Contains("<svg", trust);   // the QR card, when this machine has a LAN address
+        // The QR card when this machine has a LAN address, else the page's hint to join the WiFi.
+        var hasLanHost = TabletSetupLinks.PickHost(null, server.Get<LanConnectionInfo>().LanAddresses) is not null;
+        Assert.Contains(hasLanHost ? "<svg" : "No network address found yet", trust);
     }
 }

@@ -8,17 +8,26 @@ namespace StageCueLive.Server.Hubs;
 /// The tablets' hub at /hubs/stagecue. CueBroadcaster sends CurrentCueChanged to every connection;
 /// a tablet says who it is with RegisterClient and is sent the live cue right away.
 /// </summary>
-public sealed class StageCueHub(ConnectedClientsTracker clients, CueBroadcaster broadcaster) : Hub
+public sealed class StageCueHub : Hub
 {
+    private readonly ConnectedClientsTracker _clients;
+    private readonly CueBroadcaster _broadcaster;
+
+    public StageCueHub(ConnectedClientsTracker clients, CueBroadcaster broadcaster)
+    {
+        _clients = clients;
+        _broadcaster = broadcaster;
+    }
+
     public Task RegisterClient(string label, string? role)
     {
-        clients.Add(Context.ConnectionId, label, Enum.TryParse<MusicianRole>(role, out var parsed) ? parsed : null);
-        return Clients.Caller.SendAsync("CurrentCueChanged", broadcaster.BuildCurrentCue());
+        _clients.Add(Context.ConnectionId, label, Enum.TryParse<MusicianRole>(role, out var parsed) ? parsed : null);
+        return Clients.Caller.SendAsync("CurrentCueChanged", _broadcaster.BuildCurrentCue());
     }
 
     public override Task OnDisconnectedAsync(Exception? exception)
     {
-        clients.Remove(Context.ConnectionId);
+        _clients.Remove(Context.ConnectionId);
         return base.OnDisconnectedAsync(exception);
     }
 }

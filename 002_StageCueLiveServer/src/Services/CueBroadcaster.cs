@@ -295,7 +295,7 @@ public class CueBroadcaster
     }
 
     /// <summary>
-    /// Sends MIDI cues for musicians set to ServerOutput out one of this machine's own MIDI
+    /// Sends MIDI cues for musicians set to SendMidiViaServerOutput out one of this machine's own MIDI
     /// output ports, using the musician's MidiOutputDeviceName - lets the app drive plugins
     /// directly on the same machine with no OSC round-trip through Companion. Walks the cue's
     /// own Cues collection so musicians with no action produce nothing.
@@ -306,7 +306,7 @@ public class CueBroadcaster
 
         foreach (var musicianCue in cue.Cues)
         {
-            // Only cues marked ServerOutput take this path; Midi cues go through OSC, so each cue
+            // Only cues marked SendMidiViaServerOutput take this path; SendMidiViaOsc cues go through OSC, so each cue
             // is sent by at most one route.
             if (musicianCue.ActionType != ActionType.SendMidiViaServerOutput)
                 continue;

@@ -15,8 +15,4 @@ public interface IAppDataStore
 
     /// <summary>Saves Current and tells the listeners.</summary>
     void NotifyChanged();
-
-    string SerializeCurrent();
-
-    void ReplaceData(AppData data);
 }

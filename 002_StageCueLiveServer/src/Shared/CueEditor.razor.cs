@@ -263,7 +263,7 @@ public class CueEditor : ComponentBase
             // RemoveAll takes away every entry for this musician, duplicates included, not only
             // the first one that Action finds.
             Part.MusicianActions.RemoveAll(a => a.MusicianId == Musician.Id);
-            // A leftover upload message would otherwise come back when the type is set to ShowPdf
+            // A leftover upload message would otherwise come back when the type is set to OpenPdf
             // again.
             _uploadError = null;
         }

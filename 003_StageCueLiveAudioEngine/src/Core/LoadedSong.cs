@@ -54,14 +54,23 @@ public sealed class LoadedSong : IDisposable
 }
 
 /// <summary>One track of a loaded song: its samples and current mix.</summary>
-public sealed class LoadedTrack(Guid id, string path, int channels, SampleBuffer samples, TrackMix mix)
+public sealed class LoadedTrack
 {
-    private TrackMix _mix = mix;
+    private TrackMix _mix;
 
-    public Guid Id { get; } = id;
-    public string Path { get; } = path;
-    public int Channels { get; } = channels;
-    public SampleBuffer Samples { get; } = samples;
+    public LoadedTrack(Guid id, string path, int channels, SampleBuffer samples, TrackMix mix)
+    {
+        Id = id;
+        Path = path;
+        Channels = channels;
+        Samples = samples;
+        _mix = mix;
+    }
+
+    public Guid Id { get; }
+    public string Path { get; }
+    public int Channels { get; }
+    public SampleBuffer Samples { get; }
 
     /// <summary>Replaced whole, so the callback always sees one consistent mix.</summary>
     public TrackMix Mix

@@ -42,7 +42,7 @@ public sealed record LoadSongCommand(
     Guid SongId, int SampleRate, IReadOnlyList<TrackSpec> Tracks, double? EndSeconds) : EngineMessage;
 
 public sealed record OpenDeviceCommand(
-    string Backend, string? DeviceName, int SampleRate, int WasapiLatencyMs = 20) : EngineMessage;
+    string Backend, string? DeviceName, int SampleRate, int WasapiLatencyMs) : EngineMessage;
 
 public sealed record CloseDeviceCommand : EngineMessage;
 

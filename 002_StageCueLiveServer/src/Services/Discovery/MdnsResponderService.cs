@@ -11,7 +11,7 @@ public class MdnsResponderService : BackgroundService
     /// </summary>
     private const string HostName = "stagecuelive.local";
     private const int MdnsPort = 5353;
-    private readonly IPAddress MulticastAddress;
+    private readonly IPAddress _multicastAddress;
 
     private readonly ILogger<MdnsResponderService> _logger;
 
@@ -19,7 +19,7 @@ public class MdnsResponderService : BackgroundService
     public MdnsResponderService(ILogger<MdnsResponderService> logger, IConfiguration configuration)
     {
         _logger = logger;
-        MulticastAddress = IPAddress.Parse(configuration["Mdns:MulticastAddress"] ?? "224.0.0.251");
+        _multicastAddress = IPAddress.Parse(configuration["Mdns:MulticastAddress"] ?? "224.0.0.251");
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -42,7 +42,7 @@ public class MdnsResponderService : BackgroundService
                 {
                     try
                     {
-                        udpClient.JoinMulticastGroup(MulticastAddress, address);
+                        udpClient.JoinMulticastGroup(_multicastAddress, address);
                     }
                     catch (Exception ex)
                     {
@@ -129,6 +129,6 @@ public class MdnsResponderService : BackgroundService
         var response = MdnsMessage.BuildAResponse(HostName, addresses);
         // The reply goes to the multicast group, not to the sender, following mDNS convention so
         // other listeners can update their caches.
-        udpClient.Send(response, response.Length, new IPEndPoint(MulticastAddress, MdnsPort));
+        udpClient.Send(response, response.Length, new IPEndPoint(_multicastAddress, MdnsPort));
     }
 }

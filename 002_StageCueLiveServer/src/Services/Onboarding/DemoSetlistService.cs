@@ -7,7 +7,7 @@ namespace StageCueLive.Server.Services.Onboarding;
 /// Creates (and removes) the built-in demo setlist that ships with the program - a small, ready-made
 /// two song set for new users. Two demo musicians take part: a <see cref="MusicianRole.Guitar"/>
 /// player and a <see cref="MusicianRole.Drums"/> player, both of whom receive the
-/// <c>AutoFollowPerformer</c> action on every part. The charts are PDFs embedded in the program,
+/// <c>OpenPdf</c> action on every part. The charts are PDFs embedded in the program,
 /// so the demo works out of the box - no external song files needed. The demo is fully removable:
 /// <see cref="Remove"/> deletes its musicians, songs and PDFs and clears any selection still
 /// pointing at them.
