@@ -295,8 +295,8 @@ public class CueBroadcaster
     }
 
     /// <summary>
-    /// Sends MIDI cues for musicians set to SendMidiViaServerOutput out one of this machine's own MIDI
-    /// output ports, using the musician's MidiOutputDeviceName - lets the app drive plugins
+    /// Sends MIDI cues for musicians set to SendMidiViaServerOutput out one of this machine's own
+    /// MIDI output ports, using the musician's MidiOutputDeviceName - lets the app drive plugins
     /// directly on the same machine with no OSC round-trip through Companion. Walks the cue's
     /// own Cues collection so musicians with no action produce nothing.
     /// </summary>
@@ -306,8 +306,8 @@ public class CueBroadcaster
 
         foreach (var musicianCue in cue.Cues)
         {
-            // Only cues marked SendMidiViaServerOutput take this path; SendMidiViaOsc cues go through OSC, so each cue
-            // is sent by at most one route.
+            // Only cues marked SendMidiViaServerOutput take this path; SendMidiViaOsc cues go
+            // through OSC, so each cue is sent by at most one route.
             if (musicianCue.ActionType != ActionType.SendMidiViaServerOutput)
                 continue;
 
