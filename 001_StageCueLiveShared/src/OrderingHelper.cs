@@ -25,11 +25,10 @@ public static class OrderingHelper
         // Sorting by the stored order first means duplicate or gapped order values are still
         // handled, and the renumbering below repairs them.
         var ordered = items.OrderBy(getOrder).ToList();
-        if (ordered.Remove(moved) == false) return;   // moved must be in this collection
-
-        // The target's index is looked up after removal, so for a downward drag it is one lower
-        // than before, and the moved item still lands in the target's old slot.
+        // The target's index is looked up before removal, so the moved item lands in the target's
+        // old slot whichever way it is dragged; for [A,B,C], moving A onto C gives [B,C,A].
         var targetIndex = ordered.IndexOf(target);
+        if (ordered.Remove(moved) == false) return;   // moved must be in this collection
         if (targetIndex < 0) return;
         ordered.Insert(targetIndex, moved);
 

@@ -15,9 +15,9 @@ public sealed class EditingRulesTests
     {
         var (a, b, c) = (new Item("a") { Order = 3 }, new Item("b") { Order = 3 }, new Item("c") { Order = 7 });
         OrderingHelper.Reorder([a, b, c], a, c, i => i.Order, (i, o) => i.Order = o);
-        Assert.Equal((1, 0, 2), (a.Order, b.Order, c.Order));   // a drops into the slot before c
+        Assert.Equal((2, 0, 1), (a.Order, b.Order, c.Order));   // a takes c's slot
         OrderingHelper.Reorder([a, b, c], a, a, i => i.Order, (i, o) => i.Order = 9);
-        Assert.Equal(1, a.Order);
+        Assert.Equal(2, a.Order);
 
         List<string> list = ["A", "B", "C"];
         Assert.True(OrderingHelper.MoveTo(list, "A", "C"));
