@@ -1,4 +1,5 @@
 using System.Net;
+using StageCueLive.Server.Services;
 using StageCueLive.Server.Services.Audio;
 
 namespace StageCueLive.Tests;
@@ -19,5 +20,13 @@ public sealed class StartupTests(ServerFixture server)
 
         var engine = server.Get<AudioEngineClient>();
         Assert.True(await ServerFixture.Eventually(() => engine.State == EngineConnectionState.Connected, 20), engine.LastError);
+    }
+
+    [Fact]
+    public void Documents_keep_an_indented_bullet_as_its_own_entry_and_join_a_wrapped_line()
+    {
+        var html = ChangelogMarkdown.ToHtml("- Fixed the tablet\n  view\n  - on iPad");
+        Assert.Contains("<li>Fixed the tablet view</li>", html);
+        Assert.Contains("<li>on iPad</li>", html);
     }
 }

@@ -172,8 +172,9 @@ public partial class TracksEditor : ComponentBase, IAsyncDisposable
         }
     }
 
-    /// <summary>The playback service's change notice; only a start or a stop matters here.</summary>
-    private void OnBuiltInChanged()
+    /// <summary>The playback service's change notice; only a start or a stop matters here. It can
+    /// come from the service's own thread, so the work runs through InvokeAsync.</summary>
+    private void OnBuiltInChanged() => InvokeAsync(() =>
     {
         // The service raises Changed for many reasons; only a change in the playing state is acted
         // on here.
@@ -192,8 +193,8 @@ public partial class TracksEditor : ComponentBase, IAsyncDisposable
                 : BuiltIn.PositionSeconds;
         }
 
-        InvokeAsync(StateHasChanged);
-    }
+        StateHasChanged();
+    });
 
     /// <summary>
     /// Stem and engine notices can come from other threads, so the work runs through InvokeAsync.

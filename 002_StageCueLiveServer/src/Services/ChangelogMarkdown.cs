@@ -37,7 +37,7 @@ public static class ChangelogMarkdown
 
         foreach (var raw in lines)
         {
-            var line = raw.TrimEnd();
+            var line = raw.Trim();
             if (string.IsNullOrWhiteSpace(line))
             {
                 CloseListIfOpen();
@@ -92,8 +92,9 @@ public static class ChangelogMarkdown
         foreach (var raw in rawLines)
         {
             var isBlank = string.IsNullOrWhiteSpace(raw);
+            var trimmed = raw.TrimStart();
             var isHeadingOrBullet = !isBlank
-                && (raw.StartsWith('#') || raw.StartsWith("- ") || raw.StartsWith("* "));
+                && (trimmed.StartsWith('#') || trimmed.StartsWith("- ") || trimmed.StartsWith("* "));
             // A continuation is any indented line that is not blank, a heading or a bullet; an
             // indented "- x" stays its own list entry.
             var isContinuation = !isBlank && !isHeadingOrBullet && raw.Length != raw.TrimStart().Length;

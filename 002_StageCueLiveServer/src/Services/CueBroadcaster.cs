@@ -36,6 +36,12 @@ public class CueBroadcaster
     /// </summary>
     private readonly Dictionary<Guid, string> _lastSentServerOutputKeyByMusician = new();
 
+    /// <summary>
+    /// Lets one broadcast run at a time, so overlapping store changes never share the key
+    /// dictionaries above.
+    /// </summary>
+    private readonly SemaphoreSlim _broadcastLock = new(1, 1);
+
     public CueBroadcaster(
         Microsoft.AspNetCore.SignalR.IHubContext<StageCueHub> hubContext,
         IAppDataStore store,
@@ -165,6 +171,9 @@ public class CueBroadcaster
     /// </summary>
     public async Task BroadcastAsync()
     {
+        // A broadcast that had to wait goes on off the caller's context, so waiting broadcasts
+        // are not queued on a page's renderer.
+        await _broadcastLock.WaitAsync().ConfigureAwait(false);
         try
         {
             var cue = BuildCurrentCue();
@@ -179,6 +188,10 @@ public class CueBroadcaster
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to broadcast current cue to clients");
+        }
+        finally
+        {
+            _broadcastLock.Release();
         }
     }
 

@@ -167,10 +167,14 @@ public class SongPlaybackTracker
         State = SongPlaybackState.Playing;
         // Ticks every second. When the countdown reaches zero it stops and resets to the full
         // length.
-        _timer = new System.Threading.Timer(_ =>
+        System.Threading.Timer? timer = null;
+        timer = _timer = new System.Threading.Timer(_ =>
         {
             lock (_lock)
             {
+                // A tick already queued when its timer was stopped or replaced does nothing.
+                if (timer != _timer)
+                    return;
                 if (RemainingSeconds > 0)
                     RemainingSeconds--;
 

@@ -66,7 +66,7 @@ public class CueEditor : ComponentBase
     private string PartName => string.IsNullOrWhiteSpace(Part.Name) ? "New Part" : Part.Name;
 
     /// <summary>What to warn the user about, if anything - for instance a "show pdf"
-    /// on a musician whose display is switched off.</summary>
+    /// with no PDF chosen.</summary>
     private string? Problem =>
         CueDisplay.Problem(Action, Musician, MidiOutput);
 
@@ -200,16 +200,16 @@ public class CueEditor : ComponentBase
                 builder.AddAttribute(71, "class", "hint-text cue-popup-hint");
                 builder.AddContent(72, CueDisplay.TypeHint(action.ActionType));
                 builder.CloseElement();
+            }
 
-                string? problem = Problem;
-                if (problem != null)
-                {
-                    builder.OpenElement(73, "p");
-                    builder.AddAttribute(74, "class", "cue-popup-warning");
-                    builder.AddMarkupContent(75, "<i class=\"bi bi-exclamation-triangle-fill\"></i> ");
-                    builder.AddContent(76, problem);
-                    builder.CloseElement();
-                }
+            string? problem = Problem;
+            if (problem != null)
+            {
+                builder.OpenElement(73, "p");
+                builder.AddAttribute(74, "class", "cue-popup-warning");
+                builder.AddMarkupContent(75, "<i class=\"bi bi-exclamation-triangle-fill\"></i> ");
+                builder.AddContent(76, problem);
+                builder.CloseElement();
             }
 
             // With a single part there is nothing to copy to, so the button is hidden.

@@ -24,7 +24,7 @@ public class MdnsResponderService : BackgroundService
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        UdpClient udpClient;
+        UdpClient? udpClient = null;
         try
         {
             udpClient = new UdpClient();
@@ -55,6 +55,7 @@ public class MdnsResponderService : BackgroundService
         {
             // Tablets can still connect via this machine's raw IP address from the Settings page,
             // so this isn't fatal - just logging that .local won't resolve.
+            udpClient?.Dispose();
             _logger.LogWarning(ex, "Could not start the mDNS responder ({HostName} won't resolve) - tablets can still connect using this machine's IP address directly, from the Settings page's \"Connect a tablet\" panel.", HostName);
             return;
         }

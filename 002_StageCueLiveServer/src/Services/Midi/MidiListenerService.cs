@@ -25,7 +25,8 @@ public class MidiListenerOptions
     public string? InputDeviceName { get; set; }
 
     /// <summary>
-    /// Optional MIDI channel filter (1-16). When null, messages on every channel are honored.
+    /// Optional MIDI channel filter (0-15, as on the Settings page). When null, messages on every
+    /// channel are honored.
     /// </summary>
     public int? Channel { get; set; }
 }
@@ -346,7 +347,8 @@ public class MidiListenerService : IHostedService, IDisposable
     {
         try
         {
-            var names = InputDevice.GetAll().Select(d => d.Name).ToList();
+            // Each scanned device is disposed once its name is read.
+            var names = InputDevice.GetAll().Select(d => { using (d) return d.Name; }).ToList();
             LastScanError = null;
             return names;
         }
@@ -471,7 +473,8 @@ public class MidiListenerService : IHostedService, IDisposable
     {
         try
         {
-            var names = InputDevice.GetAll().Select(d => d.Name).ToList();
+            // Each scanned device is disposed once its name is read.
+            var names = InputDevice.GetAll().Select(d => { using (d) return d.Name; }).ToList();
             LastScanError = null;
             return names;
         }

@@ -28,7 +28,8 @@ public class MidiTransportOutputService : IHostedService, IDisposable
     // here can be concurrent (the Settings page, a musician's own
     // SendMidiViaServerOutput cue, and the auto-reconnect watchdog timer) — so
     // the device pointers are protected by _lock, and each send captures its
-    // device reference under the lock and then sends on that local snapshot.
+    // device reference under the lock and then sends on that local snapshot,
+    // holding the lock again for the send itself.
     private readonly MidiTransportOutputOptions _options;
     private readonly IAppDataStore _store;
     private readonly ILogger<MidiTransportOutputService> _logger;
@@ -437,8 +438,8 @@ public class MidiTransportOutputService : IHostedService, IDisposable
         try
         {
             // Just the port NAMES, copied out — the scanned device objects are
-            // neither kept nor disposed here.
-            var names = Melanchall.DryWetMidi.Multimedia.OutputDevice.GetAll().Select(d => d.Name).ToList();
+            // not kept, and each is disposed once its name is read.
+            var names = Melanchall.DryWetMidi.Multimedia.OutputDevice.GetAll().Select(d => { using (d) return d.Name; }).ToList();
             LastScanError = null;
             return names;
         }
@@ -526,7 +527,7 @@ public class MidiTransportOutputService : IHostedService, IDisposable
             {
                 Channel = (FourBitNumber)channel
             };
-            outputDevice.SendEvent(controlChange);
+            lock (_lock) outputDevice.SendEvent(controlChange);
         }
         catch (Exception ex)
         {
@@ -542,16 +543,17 @@ public class MidiTransportOutputService : IHostedService, IDisposable
     /// just the Program-Change bit (no bank change) can omit them.</summary>
     public virtual void SendProgramChange(int channel, int programNumber, int? bankMsb, int? bankLsb, string? deviceName = null)
     {
-        var outputDevice = ResolveDevice(deviceName);
-        if (outputDevice is null)
-            return;
-
         // Bank select goes out as CC 0 (MSB), then CC 32 (LSB), then the program change. Each bank
-        // CC resolves the device again and handles its own failure.
+        // CC resolves the device itself and handles its own failure, and the device for the
+        // program change is resolved after them, so a connection a bank CC released is not used.
         if (bankMsb.HasValue)
             SendControlChange(channel, 0, bankMsb.Value, deviceName);
         if (bankLsb.HasValue)
             SendControlChange(channel, 32, bankLsb.Value, deviceName);
+
+        var outputDevice = ResolveDevice(deviceName);
+        if (outputDevice is null)
+            return;
 
         try
         {
@@ -559,7 +561,7 @@ public class MidiTransportOutputService : IHostedService, IDisposable
             {
                 Channel = (FourBitNumber)channel
             };
-            outputDevice.SendEvent(programChange);
+            lock (_lock) outputDevice.SendEvent(programChange);
         }
         catch (Exception ex)
         {
@@ -582,7 +584,7 @@ public class MidiTransportOutputService : IHostedService, IDisposable
             {
                 Channel = (FourBitNumber)channel
             };
-            outputDevice.SendEvent(noteOn);
+            lock (_lock) outputDevice.SendEvent(noteOn);
         }
         catch (Exception ex)
         {
@@ -606,7 +608,7 @@ public class MidiTransportOutputService : IHostedService, IDisposable
             {
                 Channel = (FourBitNumber)channel
             };
-            outputDevice.SendEvent(noteOff);
+            lock (_lock) outputDevice.SendEvent(noteOff);
         }
         catch (Exception ex)
         {
@@ -838,7 +840,7 @@ public class MidiTransportOutputService : IHostedService, IDisposable
     {
         try
         {
-            var names = Melanchall.DryWetMidi.Multimedia.OutputDevice.GetAll().Select(d => d.Name).ToList();
+            var names = Melanchall.DryWetMidi.Multimedia.OutputDevice.GetAll().Select(d => { using (d) return d.Name; }).ToList();
             LastScanError = null;
             return names;
         }
