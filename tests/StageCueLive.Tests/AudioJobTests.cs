@@ -21,7 +21,12 @@ public sealed class AudioJobTests(ServerFixture server)
 
         var raw = Path.Combine(ServerFixture.Root, "engine-job.f32");
         File.WriteAllBytes(raw, Enumerable.Repeat(0.25f, 48000 / 4).SelectMany(BitConverter.GetBytes).ToArray());
+        var longer = Path.Combine(ServerFixture.Root, "engine-job-long.f32");
+        File.WriteAllBytes(longer, new byte[48000 * 30 * sizeof(float)]);
+        string[] newer = [.. Enumerable.Repeat(longer, 8)];   // 8 tracks of 30 s take a while to decode
         var songId = Guid.NewGuid();
+        LoadSongCommand Load(params string[] paths) => new(songId, 48000,
+            [.. paths.Select((path, i) => new TrackSpec(new Guid(i, 0, 0, new byte[8]), path, 1, new TrackMix(1, [new TrackSend(0, 0, 1)])))], null);
         var events = new List<EngineMessage>();
         void Loaded(SongLoadStateEvent e) { lock (events) events.Add(e); }
         void Transport(TransportEvent e) { lock (events) events.Add(e); }
@@ -29,14 +34,27 @@ public sealed class AudioJobTests(ServerFixture server)
         engine.TransportChanged += Transport;
         try
         {
-            await engine.SendPlaybackCommandAsync(new LoadSongCommand(songId, 48000,
-                [new TrackSpec(Guid.NewGuid(), raw, 1, new TrackMix(1, [new TrackSend(0, 0, 1)]))], null));
+            await engine.SendPlaybackCommandAsync(Load(raw));
             Assert.True(await ServerFixture.Eventually(() => Has<SongLoadStateEvent>(e => e.SongId == songId && e.State == SongLoadState.Loaded)));
 
             await engine.SendPlaybackCommandAsync(new PlayCommand(songId, 0));
             Assert.True(await ServerFixture.Eventually(() => Has<TransportEvent>(e => e.SongId == songId && e.Playing)));
             Assert.True(await ServerFixture.Eventually(() => Has<TransportEvent>(e => e.SongId == songId && e.Ended)));
             Assert.NotNull(engine.Meters);
+
+            // The loaded version asked for again while a newer one decodes stays, and plays to its end.
+            lock (events) events.Clear();
+            await engine.SendPlaybackCommandAsync(Load(newer));
+            await engine.SendPlaybackCommandAsync(Load(raw));
+            await engine.SendPlaybackCommandAsync(new PlayCommand(songId, 0));
+            Assert.True(await ServerFixture.Eventually(() => Has<TransportEvent>(e => e.SongId == songId && e.Ended), 5));
+
+            // Play while a newer version decodes waits for it rather than playing the older one.
+            lock (events) events.Clear();
+            await engine.SendPlaybackCommandAsync(Load(newer));
+            await engine.SendPlaybackCommandAsync(new PlayCommand(songId, 0));
+            Assert.True(await ServerFixture.Eventually(() => Has<TransportEvent>(e => e.SongId == songId && e.PositionSeconds > 0.5), 5));
+            await engine.SendPlaybackCommandAsync(new StopCommand());
         }
         finally
         {

@@ -51,17 +51,17 @@ public sealed class CallbackStats(int sampleRate, int channels)
 
         // A start arriving well after the previous budget ran out means a mix slot was lost.
         if (_lastStart != 0 && (start - _lastStart) * 2 > _lastBudget * 3)
-            _late++;
+            Interlocked.Increment(ref _late);
         // Mixing that took longer than the audio it produced counts as a dropout.
         if (spent > budget)
-            _dropouts++;
+            Interlocked.Increment(ref _dropouts);
         if (spent > _worstMix)
             _worstMix = spent;
 
         _lastStart = start;
         _lastBudget = budget;
         _frames = frames;
-        _callbacks++;
+        Interlocked.Increment(ref _callbacks);
     }
 
     /// <summary>

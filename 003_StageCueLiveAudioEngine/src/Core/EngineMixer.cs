@@ -273,7 +273,9 @@ public sealed class EngineMixer : ISampleProvider
 
         // Stop is applied as an output ramp rather than a cut: the gain moves from its last value
         // to 0 across this block, so the stopped block ends in silence without a click.
-        var appliedOutputGain = _stopRequested ? 0f : 1f;   // stop: ramp to silence over this block
+        // The flag is read once, so a Stop arriving during this block waits for the next one.
+        var stopping = _stopRequested;
+        var appliedOutputGain = stopping ? 0f : 1f;   // stop: ramp to silence over this block
         var oldOutputGain = _appliedOutputGain;
         _appliedOutputGain = appliedOutputGain;
         // The ramp loop is skipped only when the gain stays at 1; after Play resets
@@ -291,7 +293,7 @@ public sealed class EngineMixer : ISampleProvider
             }
         }
 
-        if (_stopRequested)
+        if (stopping)
         {
             _playing = false;
             _stopRequested = false;

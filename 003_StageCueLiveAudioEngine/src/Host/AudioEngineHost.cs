@@ -468,9 +468,11 @@ public sealed class AudioEngineHost : IDisposable
                     // 48000 / 1000) = 256 frames.
                     int measured = (int)Math.Round(window.BufferMs * status.SampleRate / 1000.0);
                     // Set directly instead of through SetStatus, so measuring the buffer does not
-                    // write a log line; the client still gets the new status.
-                    _status = status with { FramesPerBuffer = measured };
-                    Send(_status);
+                    // write a log line; the client still gets the new status. It is set only if
+                    // the device thread has not changed the status since it was read.
+                    var measuredStatus = status with { FramesPerBuffer = measured };
+                    if (Interlocked.CompareExchange(ref _status, measuredStatus, status) == status)
+                        Send(measuredStatus);
                 }
 
                 // The counter is reset first so the next device starts counting from zero.

@@ -55,9 +55,11 @@ internal sealed class SongLibrary : IDisposable
         {
             if (_songs.TryGetValue(command.SongId, out var existing))
             {
-                // Same tracks at the same rate: only mix and end can differ, so the decoded audio
-                // is reused and no decode happens.
-                if (existing.Signature == signature && existing.SampleRate == command.SampleRate)
+                // Same tracks at the same rate, with no other version decoding that would replace
+                // it later: only mix and end can differ, so the decoded audio is reused and no
+                // decode happens.
+                if (existing.Signature == signature && existing.SampleRate == command.SampleRate
+                    && !_loading.ContainsKey(command.SongId))
                 {
                     ApplyMix(existing, command.Tracks.ToDictionary(t => t.TrackId, t => t.Mix));
                     existing.SetEnd(command.EndSeconds);
@@ -89,6 +91,7 @@ internal sealed class SongLibrary : IDisposable
     private void LoadInBackground(LoadSongCommand command, CancellationTokenSource cancel)
     {
         var tracks = new List<LoadedTrack>();
+        var published = false;
         try
         {
             foreach (var spec in command.Tracks)
@@ -115,6 +118,7 @@ internal sealed class SongLibrary : IDisposable
                 if (_songs.Remove(command.SongId, out var replaced))
                     RetireLocked(replaced);
                 _songs[command.SongId] = song;
+                published = true;
 
                 if (_playWhenLoaded?.SongId == command.SongId)
                 {
@@ -144,8 +148,16 @@ internal sealed class SongLibrary : IDisposable
         }
         catch (Exception ex)
         {
-            // On any failure the partly decoded tracks are freed here, since no song owns them
-            // yet.
+            // A published song is the library's, with its buffers, and it did load; only what
+            // followed failed.
+            if (published)
+            {
+                _logger.LogWarning("Song {Song} loaded, but reporting it failed: {Message}", command.SongId, ex.Message);
+                return;
+            }
+
+            // On any failure before that the partly decoded tracks are freed here, since no song
+            // owns them yet.
             foreach (var track in tracks)
                 track.Samples.Dispose();
 
@@ -237,7 +249,7 @@ internal sealed class SongLibrary : IDisposable
             _songs.TryGetValue(command.SongId, out song);
             // Playing while the song decodes defers the command; a later Play, Stop or Unload
             // replaces or clears it.
-            if (song is null && _loading.ContainsKey(command.SongId))
+            if (_loading.ContainsKey(command.SongId))
             {
                 // Still decoding on the background thread. Start it the moment it is ready, rather
                 // than playing an older song.
@@ -396,6 +408,8 @@ internal sealed class SongLibrary : IDisposable
         {
             foreach (var loading in _loading.Values)
                 loading.Cancel.Cancel();
+            // Cleared too, so a decode past its last cancellation check never publishes its song.
+            _loading.Clear();
             // Retired songs are freed too, since no mixer remains to read them.
             foreach (var song in _songs.Values.Concat(_retired.Select(r => r.Song)))
                 song.Dispose();
