@@ -1,7 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-
 namespace StageCueLive.Shared;
 
 /// <summary>
@@ -28,7 +24,7 @@ public static class OrderingHelper
         // The target's index is looked up before removal, so the moved item lands in the target's
         // old slot whichever way it is dragged; for [A,B,C], moving A onto C gives [B,C,A].
         var targetIndex = ordered.IndexOf(target);
-        if (ordered.Remove(moved) == false) return;   // moved must be in this collection
+        if (!ordered.Remove(moved)) return;   // moved must be in this collection
         if (targetIndex < 0) return;
         ordered.Insert(targetIndex, moved);
 

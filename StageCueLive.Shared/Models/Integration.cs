@@ -92,8 +92,8 @@ public class OutputBus
 
 public class IntegrationSettings
 {
-    public bool MidiInputEnabled { get; set; } = false;
-    public bool MidiOutputEnabled { get; set; } = false;
+    public bool MidiInputEnabled { get; set; }
+    public bool MidiOutputEnabled { get; set; }
     public string? MidiInputDeviceName { get; set; }
     public int? MidiInputChannel { get; set; }
     public string? MidiOutputDeviceName { get; set; }

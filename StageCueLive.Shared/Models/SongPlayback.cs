@@ -91,7 +91,7 @@ public class PlaybackTrack
 
     /// <summary>"Played by" pairing: which musician plays this track's part
     /// live. Null = no musician behind it — the track always plays.</summary>
-    public System.Guid? PlayedBy { get; set; }
+    public Guid? PlayedBy { get; set; }
 
     /// <summary>
     /// Defaults to mono.
