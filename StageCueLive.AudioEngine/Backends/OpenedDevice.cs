@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using NAudio.Wave;
 
 namespace StageCueLive.AudioEngine.Backends;

@@ -18,8 +18,8 @@ namespace StageCueLive.AudioEngine.Core;
 /// </summary>
 public sealed class EngineMixer : ISampleProvider
 {
-    private readonly int channels;         // output channels
-    private readonly int sampleRate;
+    private readonly int _channels;         // output channels
+    private readonly int _sampleRate;
     private readonly int _cycleFrames;        // one cycle: one beep, rest of 0.3s
     private readonly int _beepFrames;
     private readonly int _fadeFrames;     // beep ramp
@@ -43,8 +43,8 @@ public sealed class EngineMixer : ISampleProvider
 
     public EngineMixer(int sampleRate, int channels)
     {
-        this.sampleRate = sampleRate;
-        this.channels = channels;
+        _sampleRate = sampleRate;
+        _channels = channels;
         // Frame counts truncate toward zero; at 44.1 kHz a beep is 5292 frames and a cycle 13230.
         _beepFrames = (int)(BeepSeconds * sampleRate);
         _cycleFrames = (int)(CycleSeconds * sampleRate);
@@ -64,8 +64,8 @@ public sealed class EngineMixer : ISampleProvider
     /// </summary>
     public CallbackStats Stats { get; }
 
-    public int Channels => this.channels;
-    public int SampleRate => sampleRate;
+    public int Channels => _channels;
+    public int SampleRate => _sampleRate;
 
     // Song changes arrive as an immutable play request; the mixer applies it once at
     // the top of each callback, so a started song is audible from the following buffer.
@@ -95,19 +95,19 @@ public sealed class EngineMixer : ISampleProvider
     private NextRequest _segueTarget;     // current armed next song: valid while in gap
     private SegueReport _segued;    // mixer thread -> control thread segue report
     private long _gapLeft = -1;     // frames left of inter-play gap; -1 = not in a gap
-    public LoadedSong Song => Volatile.Read(ref this._pendingPlay)?.Song ?? Volatile.Read(ref this._song);
+    public LoadedSong Song => Volatile.Read(ref _pendingPlay)?.Song ?? Volatile.Read(ref _song);
 
-    public bool IsPlaying => this._playing || Volatile.Read(ref this._pendingPlay) != null;
+    public bool IsPlaying => _playing || Volatile.Read(ref _pendingPlay) != null;
 
     /// <summary>Running playback position in frames (within the current song).</summary>
     public long PositionFrames => Interlocked.Read(ref _position);
-    public long PingFrames => 3 * this._cycleFrames;
+    public long PingFrames => Beeps * _cycleFrames;
 
     /// <summary>Output callbacks completed since the mixer was created (liveness proof).</summary>
     public long CallbackCount => Interlocked.Read(ref _callbackCount);
     private long _callbackCount;
     public void Play(LoadedSong song, long startFrame, bool loop = false) =>
-        Volatile.Write(ref this._pendingPlay,
+        Volatile.Write(ref _pendingPlay,
             new PlayRequest(song, Math.Clamp(startFrame, 0, song.LengthFrames), loop));
 
     /// <summary>Loop toggle of a song (applies from the next song end).</summary>
@@ -153,12 +153,12 @@ public sealed class EngineMixer : ISampleProvider
     /// <param name="outputs">Output indices (0-based) that receive this ping.</param>
     public void Ping(IEnumerable<int> outputs) =>
         Interlocked.Exchange(ref _pendingPing,
-            [.. outputs.Where(o => o >= 0 && o < channels).Distinct()]);
+            [.. outputs.Where(o => o >= 0 && o < _channels).Distinct()]);
 
     public int Read(float[] buffer, int offset, int count)
     {
         var callbackStart = Stopwatch.GetTimestamp();
-        var frames = count / channels;
+        var frames = count / _channels;
         // Pings and tracks add into the buffer, so it must start at zero every callback. Cleared
         // through a span: NAudio passes a byte buffer viewed as float[], which Array.Clear would
         // clear only a quarter of.
@@ -264,9 +264,9 @@ public sealed class EngineMixer : ISampleProvider
 
             var take = (int)Math.Min(frames - done, songLength - position);
             foreach (var track in song.Tracks)
-                MixTrack(track, buffer, offset + done * channels, take, position);
+                MixTrack(track, buffer, offset + done * _channels, take, position);
             if (!songLoops && song.EndsBeforeAudio)
-                FadeOutBeforeEnd(buffer, offset + done * channels, take, position, songLength);
+                FadeOutBeforeEnd(buffer, offset + done * _channels, take, position, songLength);
             position += take;
             done += take;
         }
@@ -288,7 +288,7 @@ public sealed class EngineMixer : ISampleProvider
             for (var frame = 0; frame < frames; frame++)
             {
                 outputGain += outputGainStep;
-                for (var output = 0; output < channels; output++)
+                for (var output = 0; output < _channels; output++)
                     buffer[index++] *= outputGain;
             }
         }
@@ -330,8 +330,8 @@ public sealed class EngineMixer : ISampleProvider
             // The factor falls linearly to 1/_endFadeFrames on the last frame, never reaching 0
             // inside the song.
             var factor = (float)(end - position - frame) / _endFadeFrames;
-            var index = offset + frame * channels;
-            for (var output = 0; output < channels; output++)
+            var index = offset + frame * _channels;
+            for (var output = 0; output < _channels; output++)
                 buffer[index + output] *= factor;
         }
     }
@@ -410,7 +410,7 @@ public sealed class EngineMixer : ISampleProvider
         var mix = track.Mix;            // immutable, replaced atomically as a whole
         var sends = mix.Sends;
         // At most four sends per track are mixed; further sends are ignored.
-        var sendCount = Math.Min(sends.Count, 4);
+        var sendCount = Math.Min(sends.Count, track.AppliedGains.Length);
         // A track shorter than the song contributes only its own frames; the remaining frames of
         // the block get nothing from it.
         var validFrames = (int)Math.Clamp(remaining, 0, frames);
@@ -444,7 +444,7 @@ public sealed class EngineMixer : ISampleProvider
             // tracks its target and ramps from there once it becomes valid.
             if (oldGain == 0 && targetGain == 0) continue;
             if (validFrames == 0) continue;
-            if (send.Output < 0 || send.Output >= channels) continue;   // not present: nothing
+            if (send.Output < 0 || send.Output >= _channels) continue;   // not present: nothing
             if (send.SourceChannel >= sourceChannels) continue;        // no such source channel
 
             var destination = offset + send.Output;
@@ -454,7 +454,7 @@ public sealed class EngineMixer : ISampleProvider
                 for (var frame = 0; frame < validFrames; frame++)
                 {
                     buffer[destination] += *sourceSample * targetGain;
-                    destination += channels;
+                    destination += _channels;
                     sourceSample += sourceChannels;
                 }
                 continue;
@@ -470,7 +470,7 @@ public sealed class EngineMixer : ISampleProvider
             {
                 gain += step;
                 buffer[destination] += *sourceSample * gain;
-                destination += channels;
+                destination += _channels;
                 sourceSample += sourceChannels;
             }
         }
@@ -481,11 +481,11 @@ public sealed class EngineMixer : ISampleProvider
     /// </summary>
     private void ApplyPingRequests()
     {
-        var outputs = Interlocked.Exchange(ref this._pendingPing, null);
+        var outputs = Interlocked.Exchange(ref _pendingPing, null);
         if (outputs is null) return;
 
         foreach (var output in outputs)
-            this._pingPosition[output] = 0;   // restart even if a ping already runs
+            _pingPosition[output] = 0;   // restart even if a ping already runs
     }
 
     /// <summary>
@@ -493,31 +493,30 @@ public sealed class EngineMixer : ISampleProvider
     /// </summary>
     private void RenderPings(float[] buffer, int offset, int frames)
     {
-        var pingFrames = this.PingFrames;
-        for (var output = 0; output < channels; output++)
+        var pingFrames = PingFrames;
+        for (var output = 0; output < _channels; output++)
         {
-            var position = this._pingPosition[output];
+            var position = _pingPosition[output];
             if (position < 0) continue;
 
             var index = offset + output;
-            for (var frame = 0; frame < frames && position < pingFrames; frame++, position++, index += channels)
+            for (var frame = 0; frame < frames && position < pingFrames; frame++, position++, index += _channels)
             {
-                var inCycle = position % _cycleFrames;   // offset within the 0.3 s cycle
-                if (inCycle >= _beepFrames) continue;    // rest of the cycle
+                var beepFrame = position % _cycleFrames;   // offset within the 0.3 s cycle and its 120 ms beep
+                if (beepFrame >= _beepFrames) continue;    // rest of the cycle
 
-                var beepFrame = inCycle;   // offset within the 120 ms beep
                 // Envelope rises and falls over _fadeFrames at each beep edge and is 1 in between;
                 // at 48 kHz that is 240 frames of a 5760-frame beep.
                 var envelope = Math.Min(1.0, Math.Min(beepFrame, _beepFrames - beepFrame) / (double)_fadeFrames);
                 // Phase restarts at each beep, so every beep begins at zero amplitude with the
                 // same waveform.
-                var phase = 2.0 * Math.PI * PingFrequency * beepFrame / sampleRate;
+                var phase = 2.0 * Math.PI * PingFrequency * beepFrame / _sampleRate;
                 buffer[index] += (float)(PingAmplitude * envelope * Math.Sin(phase));
             }
 
             // A ping finishes after three full cycles, including the last cycle's silent rest,
             // then the output goes idle (-1).
-            this._pingPosition[output] = position >= pingFrames ? -1 : position;
+            _pingPosition[output] = position >= pingFrames ? -1 : position;
         }
     }
 }

@@ -238,7 +238,7 @@ public sealed class AudioEngineHost : IDisposable
 
             case ListDevicesCommand:
                 var list = await _deviceThread.Invoke(() => AudioDevices.List(
-                    _device is { Backend: "Asio" } ? _device.DeviceName : null, _device?.Outputs ?? 0));
+                    _device is { Backend: AudioDevices.Asio } ? _device.DeviceName : null, _device?.Outputs ?? 0));
                 Send(new DeviceListEvent(list));
                 break;
 
@@ -279,7 +279,7 @@ public sealed class AudioEngineHost : IDisposable
                 break;
 
             case ShowAsioPanelCommand:
-                await _deviceThread.Invoke(() => { if (_device?.Player is NAudio.Wave.AsioOut asio) asio.ShowControlPanel(); });
+                await _deviceThread.Invoke(() => { if (_device?.Player is AsioOut asio) asio.ShowControlPanel(); });
                 break;
 
             case ResetCountersCommand:
@@ -326,7 +326,7 @@ public sealed class AudioEngineHost : IDisposable
             // The handler captures this device so a late stop event from a replaced device can be
             // recognised as stale and ignored.
             device.Player.PlaybackStopped += (_, e) => OnPlaybackStopped(opened, e.Exception);
-            if (device.Player is NAudio.Wave.AsioOut asio)
+            if (device.Player is AsioOut asio)
                 asio.DriverResetRequest += (_, _) =>
                 {
                     // Only reopen if this device is still the one in use and has settled.
@@ -342,7 +342,7 @@ public sealed class AudioEngineHost : IDisposable
             _device = device;
             _mixer = mixer;
             // Zero means unknown; the meter loop later measures it from the callback cadence.
-            int framesPerBuffer = device.Player is NAudio.Wave.AsioOut asioPlayer ? asioPlayer.FramesPerBuffer : 0;
+            int framesPerBuffer = device.Player is AsioOut asioPlayer ? asioPlayer.FramesPerBuffer : 0;
             SetStatus(new DeviceStatusEvent(DeviceState.Running, device.Backend, device.DeviceName,
                 device.SampleRate, framesPerBuffer, device.OutputNames, null));
 
@@ -570,7 +570,7 @@ public sealed class AudioEngineHost : IDisposable
         {
             // Track peaks are pushed alongside the transport.
             Send(new TrackMetersEvent(song.Id, song.Tracks.ToDictionary(t => t.Id,
-                t => StageCueLive.AudioEngine.Core.CallbackStats.ToDb(t.TakePeak()))));
+                t => CallbackStats.ToDb(t.TakePeak()))));
         }
     }
 }

@@ -12,10 +12,6 @@ internal sealed class DeviceThread : IDisposable
 
     private readonly Thread _thread;
 
-    /// <summary>
-    /// A thread with work serialised onto it. Device creation, configuration and teardown for
-    /// each backend happens here — and only here. Audio callbacks never run on this thread.
-    /// </summary>
     public DeviceThread()
     {
         // Work runs in submission order, one item at a time, so device calls never overlap; an

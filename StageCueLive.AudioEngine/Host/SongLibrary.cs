@@ -34,9 +34,6 @@ internal sealed class SongLibrary : IDisposable
     /// </summary>
     private SetNextCommand? _nextWhenLoaded;
 
-    /// <summary>
-    /// The songs held in memory, and the commands that load, play and unload them.
-    /// </summary>
     public SongLibrary(ILogger logger, Action<EngineMessage> send, Func<EngineMixer?> mixer)
     {
         _logger = logger;
@@ -139,7 +136,7 @@ internal sealed class SongLibrary : IDisposable
 
             _logger.LogInformation("Loaded song {Song}: {Tracks} tracks, {Seconds:0.0} s, {Megabytes:0} MB",
                 command.SongId, tracks.Count, song.LengthSeconds,
-                tracks.Sum(t => (long)t.Samples.Length) * 4 / 1048576.0);
+                tracks.Sum(t => t.Samples.Length) * sizeof(float) / 1048576.0);
             _send(new SongLoadStateEvent(command.SongId, SongLoadState.Loaded, song.LengthSeconds));
 
             // Called outside the lock because Play takes the lock itself and talks to the mixer.

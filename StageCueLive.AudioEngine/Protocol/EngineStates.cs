@@ -1,10 +1,3 @@
-using System.Collections.Concurrent;
-using System.IO.Pipes;
-using System.Security.Cryptography;
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace StageCueLive.AudioEngine.Protocol;
 
 /// <summary>Audio device status.</summary>
