@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
+using StageCueLive.Shared;
 using StageCueLive.Shared.Models;
 
 namespace StageCueLive.Server.Services;
@@ -88,7 +89,7 @@ public class BackupService
         WriteTextEntry(zip, InfoEntryName, JsonSerializer.Serialize(new
             {
                 App = "StageCueLive",
-                Version = "v1.9.67",
+                Version = AppInfo.Version,
                 CreatedAt = DateTime.UtcNow,
                 IncludesAudio = includeAudio
             },

@@ -6,6 +6,7 @@ using System.Text.Json.Serialization;
 using StageCueLive.Server.Services.Audio;
 using StageCueLive.Server.Services.Licensing;
 using StageCueLive.Server.Services.Midi;
+using StageCueLive.Shared;
 using StageCueLive.Shared.Models;
 
 namespace StageCueLive.Server.Services.Diagnostics;
@@ -77,7 +78,7 @@ public class DiagnosticsService
     private string BuildSystemInfo()
     {
         var sb = new StringBuilder();
-        sb.AppendLine("Stage Cue Live v1.9.67");
+        sb.AppendLine("Stage Cue Live " + AppInfo.Version);
         sb.AppendLine($"Created:       {DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss zzz}");
         sb.AppendLine($"Windows/OS:    {System.Runtime.InteropServices.RuntimeInformation.OSDescription} ({System.Runtime.InteropServices.RuntimeInformation.OSArchitecture})");
         sb.AppendLine($".NET:          {System.Runtime.InteropServices.RuntimeInformation.FrameworkDescription} ({System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture})");
