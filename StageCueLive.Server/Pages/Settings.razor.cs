@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
-using Microsoft.Extensions.Logging;
 using StageCueLive.Server.Services;
 using StageCueLive.Server.Services.Midi;
 using StageCueLive.Server.Shared;

@@ -18,7 +18,7 @@ public class CueBroadcaster
     /// Typed against StageCueHub so broadcasts reach only that hub's connections; no hub instance
     /// is needed to send.
     /// </summary>
-    private readonly Microsoft.AspNetCore.SignalR.IHubContext<StageCueHub> _hubContext;
+    private readonly IHubContext<StageCueHub> _hubContext;
     private readonly IAppDataStore _store;
     private readonly MusicianOscOutputService _oscOutput;
     private readonly MidiTransportOutputService _midiOutput;
@@ -43,7 +43,7 @@ public class CueBroadcaster
     private readonly SemaphoreSlim _broadcastLock = new(1, 1);
 
     public CueBroadcaster(
-        Microsoft.AspNetCore.SignalR.IHubContext<StageCueHub> hubContext,
+        IHubContext<StageCueHub> hubContext,
         IAppDataStore store,
         MusicianOscOutputService oscOutput,
         MidiTransportOutputService midiOutput,
@@ -224,7 +224,7 @@ public class CueBroadcaster
             // Dedup same cue during repeated broadcasts; OSC MIDI can create command storms.
             if (_lastSentOscKeyByMusician.TryGetValue(musician.Id, out var previousKey) && previousKey == dedupKey)
                 continue;
-            
+
             // Key is stored before sending, so a send that throws is not retried on later
             // broadcasts for the same cue.
             _lastSentOscKeyByMusician[musician.Id] = dedupKey;
@@ -233,32 +233,32 @@ public class CueBroadcaster
             // A missing channel defaults to 0.
             var channel = musicianCue.MidiChannel ?? 0;
 
-                switch (musicianCue.MidiCommand)
-                {
-                    case MidiCommandType.ControlChange:
-                        // The ! is backed by TryBuildMidiDedupKey, which only succeeds when the
-                        // fields this case reads are present.
-                        await _oscOutput.SendControlChangeAsync(
-                            musician.OscTargetHost, port, channel,
-                            musicianCue.MidiControlNumber!.Value, musicianCue.MidiControlValue!.Value);
-                        break;
-                    case MidiCommandType.ProgramChange:
-                        await _oscOutput.SendProgramChangeAsync(
-                            musician.OscTargetHost, port, channel,
-                            musicianCue.MidiProgramNumber!.Value,
-                            musicianCue.MidiProgramBankMsb, musicianCue.MidiProgramBankLsb);
-                        break;
-                    case MidiCommandType.NoteOn:
-                        await _oscOutput.SendNoteOnAsync(
-                            musician.OscTargetHost, port, channel,
-                            musicianCue.MidiNoteNumber!.Value, musicianCue.MidiVelocity ?? 127);
-                        break;
-                    case MidiCommandType.NoteOff:
-                        await _oscOutput.SendNoteOffAsync(
-                            musician.OscTargetHost, port, channel,
-                            musicianCue.MidiNoteNumber!.Value, musicianCue.MidiVelocity ?? 0);
-                        break;
-                }
+            switch (musicianCue.MidiCommand)
+            {
+                case MidiCommandType.ControlChange:
+                    // The ! is backed by TryBuildMidiDedupKey, which only succeeds when the
+                    // fields this case reads are present.
+                    await _oscOutput.SendControlChangeAsync(
+                        musician.OscTargetHost, port, channel,
+                        musicianCue.MidiControlNumber!.Value, musicianCue.MidiControlValue!.Value);
+                    break;
+                case MidiCommandType.ProgramChange:
+                    await _oscOutput.SendProgramChangeAsync(
+                        musician.OscTargetHost, port, channel,
+                        musicianCue.MidiProgramNumber!.Value,
+                        musicianCue.MidiProgramBankMsb, musicianCue.MidiProgramBankLsb);
+                    break;
+                case MidiCommandType.NoteOn:
+                    await _oscOutput.SendNoteOnAsync(
+                        musician.OscTargetHost, port, channel,
+                        musicianCue.MidiNoteNumber!.Value, musicianCue.MidiVelocity ?? 127);
+                    break;
+                case MidiCommandType.NoteOff:
+                    await _oscOutput.SendNoteOffAsync(
+                        musician.OscTargetHost, port, channel,
+                        musicianCue.MidiNoteNumber!.Value, musicianCue.MidiVelocity ?? 0);
+                    break;
+            }
         }
     }
 

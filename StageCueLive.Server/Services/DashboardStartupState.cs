@@ -6,5 +6,5 @@ public class DashboardStartupState
     /// <summary>
     /// Held per DI registration lifetime; resets only when a new instance is created.
     /// </summary>
-    public bool HasInitializedThisRun { get; set; } = false;
+    public bool HasInitializedThisRun { get; set; }
 }

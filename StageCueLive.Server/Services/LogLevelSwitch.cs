@@ -6,5 +6,5 @@ public class LogLevelSwitch
     /// <summary>
     /// Mutable at runtime; readers see the new level on their next check.
     /// </summary>
-    public Microsoft.Extensions.Logging.LogLevel Current { get; set; } = Microsoft.Extensions.Logging.LogLevel.Information;
+    public LogLevel Current { get; set; } = LogLevel.Information;
 }

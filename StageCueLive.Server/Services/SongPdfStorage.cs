@@ -21,7 +21,7 @@ public class SongPdfStorage : ISongPdfStorage
         if (!Directory.Exists(legacySongsDirectory))
             return 0;
 
-        var moved = 0;
+        var copied = 0;
         foreach (var legacyFile in Directory.EnumerateFiles(legacySongsDirectory, "*", SearchOption.AllDirectories))
         {
             var relative = Path.GetRelativePath(legacySongsDirectory, legacyFile);
@@ -34,9 +34,9 @@ public class SongPdfStorage : ISongPdfStorage
                 Directory.CreateDirectory(parent);
 
             File.Copy(legacyFile, target);
-            moved++;
+            copied++;
         }
-        return moved;
+        return copied;
     }
 
     /// <summary>

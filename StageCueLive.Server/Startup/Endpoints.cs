@@ -1,9 +1,4 @@
-using System;
-using System.IO;
 using System.Text.Json;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Net.Http.Headers;
 using StageCueLive.Server.Services;
 using StageCueLive.Server.Services.Audio;

@@ -1,7 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading.Tasks;
 using Microsoft.JSInterop;
 using StageCueLive.Shared.Models;
 using StageCueLive.Shared.Realtime;
@@ -23,7 +19,7 @@ public sealed class TabletMidiOutput : IAsyncDisposable
     /// </summary>
     private const string StorageKey = "stagecuelive.midiOutputId"; // this tablet's choice, nobody else's
 
-    private readonly IJSRuntime js;
+    private readonly IJSRuntime _js;
 
     private IJSObjectReference? _module;
     private bool _selectionRestored;
@@ -33,7 +29,7 @@ public sealed class TabletMidiOutput : IAsyncDisposable
     /// </summary>
     private string? _lastSentKey; // the SendIfNeededAsync dedup; reset by SelectAsync and ForgetLastSent
 
-    public TabletMidiOutput(IJSRuntime js) { this.js = js; }
+    public TabletMidiOutput(IJSRuntime js) { _js = js; }
 
     /// <summary>True once the browser reported that it supports Web MIDI.</summary>
     public bool Supported { get; private set; }
@@ -62,7 +58,7 @@ public sealed class TabletMidiOutput : IAsyncDisposable
             return;
         }
 
-        _module = await js.InvokeAsync<IJSObjectReference>("import", AssetUrl.Versioned("./js/midiOutput.js"));
+        _module = await _js.InvokeAsync<IJSObjectReference>("import", AssetUrl.Versioned("./js/midiOutput.js"));
         Supported = await _module.InvokeAsync<bool>("isSupported");
     }
 
@@ -82,7 +78,7 @@ public sealed class TabletMidiOutput : IAsyncDisposable
         // localStorage returns at once instead of restoring twice.
         _selectionRestored = true;
 
-        var saved = await js.InvokeAsync<string?>("localStorage.getItem", StorageKey);
+        var saved = await _js.InvokeAsync<string?>("localStorage.getItem", StorageKey);
         if (string.IsNullOrWhiteSpace(saved))
         {
             return;
@@ -154,7 +150,7 @@ public sealed class TabletMidiOutput : IAsyncDisposable
         // A new port has not heard the last cue yet, so the same cue must be allowed through
         // again.
         ForgetLastSent();
-        await js.InvokeVoidAsync("localStorage.setItem", StorageKey, outputId);
+        await _js.InvokeVoidAsync("localStorage.setItem", StorageKey, outputId);
     }
 
     /// <summary>

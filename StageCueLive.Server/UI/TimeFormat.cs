@@ -1,5 +1,3 @@
-using System;
-
 namespace StageCueLive.Server.UI;
 
 public static class TimeFormat

@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using StageCueLive.Shared.Models;
 
 namespace StageCueLive.Server.UI;

@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using StageCueLive.Server.Services.Audio;
 using StageCueLive.Shared.Models;
 
@@ -10,13 +8,13 @@ namespace StageCueLive.Server.UI;
 /// </summary>
 public sealed class WaveformCache
 {
-    private readonly StemLibrary stems;
+    private readonly StemLibrary _stems;
 
     public const int Points = 800;
 
     private readonly Dictionary<Guid, (double SongLength, float[] Peaks)> _peaks = new();
 
-    public WaveformCache(StemLibrary stems) { this.stems = stems; }
+    public WaveformCache(StemLibrary stems) { _stems = stems; }
 
     /// <summary>The track's peaks for a song of <paramref name="songLength"/> seconds, cached per file.</summary>
     public float[] For(PlaybackTrack track, double songLength)
@@ -31,7 +29,7 @@ public sealed class WaveformCache
         // For example a 90 s track in a 180 s song gets 800 × 90 / 180 = 400 points; at least 1
         // point even for a zero-length track.
         var count = Math.Max(1, (int)(Points * track.LengthSeconds / songLength));
-        var peaks = stems.PeaksFor(track.FileId, count);
+        var peaks = _stems.PeaksFor(track.FileId, count);
         _peaks[track.FileId] = (songLength, peaks);
         return peaks;
     }

@@ -1,7 +1,6 @@
 using Melanchall.DryWetMidi.Common;
 using Melanchall.DryWetMidi.Core;
 using Melanchall.DryWetMidi.Multimedia;
-using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
 using StageCueLive.Shared.Models;
 

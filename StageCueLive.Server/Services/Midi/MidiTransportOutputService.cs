@@ -1,8 +1,6 @@
 using Melanchall.DryWetMidi.Common;
 using Melanchall.DryWetMidi.Core;
 using Melanchall.DryWetMidi.Multimedia;
-using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using StageCueLive.Server.Services;
 using StageCueLive.Shared.Models;
@@ -139,16 +137,15 @@ public class MidiTransportOutputService : IHostedService, IDisposable
                 return;
         }
 
-        var requested = deviceName;
         var availableNames = ScanNames();
         // A failed scan (null) falls back to the last known list. If Resolve finds no match, the
         // saved name is tried as it stands.
-        var resolved = MidiPortNames.Resolve(requested, availableNames ?? AvailableDeviceNames) ?? deviceName;
+        var resolved = MidiPortNames.Resolve(deviceName, availableNames ?? AvailableDeviceNames) ?? deviceName;
         string? failureReason = null;
-        Melanchall.DryWetMidi.Multimedia.OutputDevice? opened;
+        OutputDevice? opened;
         try
         {
-            opened = Melanchall.DryWetMidi.Multimedia.OutputDevice.GetByName(resolved);
+            opened = OutputDevice.GetByName(resolved);
             _logger.LogInformation("MIDI output ready on additional device '{Device}' (for a musician's SendMidiViaServerOutput actions)", resolved);
         }
         catch (Exception ex)
@@ -439,7 +436,7 @@ public class MidiTransportOutputService : IHostedService, IDisposable
         {
             // Just the port NAMES, copied out — the scanned device objects are
             // not kept, and each is disposed once its name is read.
-            var names = Melanchall.DryWetMidi.Multimedia.OutputDevice.GetAll().Select(d => { using (d) return d.Name; }).ToList();
+            var names = OutputDevice.GetAll().Select(d => { using (d) return d.Name; }).ToList();
             LastScanError = null;
             return names;
         }
@@ -840,7 +837,7 @@ public class MidiTransportOutputService : IHostedService, IDisposable
     {
         try
         {
-            var names = Melanchall.DryWetMidi.Multimedia.OutputDevice.GetAll().Select(d => { using (d) return d.Name; }).ToList();
+            var names = OutputDevice.GetAll().Select(d => { using (d) return d.Name; }).ToList();
             LastScanError = null;
             return names;
         }

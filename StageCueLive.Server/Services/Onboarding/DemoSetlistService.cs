@@ -1,4 +1,3 @@
-using System.IO;
 using StageCueLive.Shared.Models;
 
 namespace StageCueLive.Server.Services.Onboarding;
