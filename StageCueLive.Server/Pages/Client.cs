@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.JSInterop;
 using StageCueLive.Server.Shared.Tablet;
@@ -30,66 +31,66 @@ public class Client : ComponentBase, IAsyncDisposable
     private TabletMidiOutput _midi = default!;
     private TabletMidiMenu? _midiMenu;
 
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         if (_musician is null)
         {
-            __builder.OpenComponent<MusicianPicker>(0);
-            __builder.AddComponentParameter(1, "OnSelect", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<System.Guid>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<System.Guid>(this, SelectMusicianAsync)));
-            __builder.CloseComponent();
+            builder.OpenComponent<MusicianPicker>(0);
+            builder.AddComponentParameter(1, "OnSelect", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<System.Guid>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<System.Guid>(this, SelectMusicianAsync)));
+            builder.CloseComponent();
         }
         else
         {
-            __builder.OpenElement(2, "div");
-            __builder.AddAttribute(3, "class", "client-shell");
+            builder.OpenElement(2, "div");
+            builder.AddAttribute(3, "class", "client-shell");
 
             if (!_connected)
             {
-                __builder.AddMarkupContent(4, @"<div class=""connection-banner"" role=""alert""><p class=""connection-banner-title""><i class=""bi bi-wifi-off""></i> Connection lost</p>
+                builder.AddMarkupContent(4, @"<div class=""connection-banner"" role=""alert""><p class=""connection-banner-title""><i class=""bi bi-wifi-off""></i> Connection lost</p>
                 <p class=""connection-banner-detail"">Cues may be out of date. Reconnecting...</p></div>");
             }
 
-            __builder.OpenElement(5, "header");
-            __builder.AddAttribute(6, "class", "client-header");
-            __builder.OpenElement(7, "button");
-            __builder.AddAttribute(8, "class", "client-switch-btn");
-            __builder.AddAttribute(9, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, SwitchMusicianAsync));
-            __builder.AddAttribute(10, "title", "Switch musician");
-            __builder.OpenElement(11, "i");
-            __builder.AddAttribute(12, "class", "bi " + (RoleDisplay.Icon(_musician.Role)));
-            __builder.AddAttribute(13, "style", "color: " + (RoleDisplay.Color(_musician.Role)));
-            __builder.CloseElement();
-            __builder.AddMarkupContent(14, "\n                ");
-            __builder.OpenElement(15, "span");
-            __builder.AddContent(16, _musician.Name);
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.AddMarkupContent(17, "\n            ");
-            __builder.OpenElement(18, "div");
-            __builder.AddAttribute(19, "class", "client-header-right");
-            __builder.OpenComponent<TabletMidiMenu>(20);
-            __builder.AddComponentParameter(21, "Midi", _midi);
-            __builder.AddComponentParameter(22, "OnSelected", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, () => StateHasChanged()));
-            __builder.AddComponentReferenceCapture(23, __value => { _midiMenu = (StageCueLive.Server.Shared.Tablet.TabletMidiMenu)__value; });
-            __builder.CloseComponent();
-            __builder.AddMarkupContent(24, "\n\n                ");
-            __builder.OpenElement(25, "span");
-            __builder.AddAttribute(26, "class", "client-connection " + (_connected ? "connected" : "disconnected"));
-            __builder.AddAttribute(27, "title", _connected ? "Connected" : "Reconnecting…");
-            __builder.OpenElement(28, "i");
-            __builder.AddAttribute(29, "class", "bi " + (_connected ? "bi-wifi" : "bi-wifi-off"));
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.AddMarkupContent(30, "\n\n        ");
-            __builder.OpenComponent<TabletCueView>(31);
-            __builder.AddComponentParameter(32, "Cue", _lastCue);
-            __builder.AddComponentParameter(33, "Musician", _musician);
-            __builder.AddComponentParameter(34, "Midi", _midi);
-            __builder.AddComponentParameter(35, "PdfRedraw", _pdfRedraw);
-            __builder.CloseComponent();
-            __builder.CloseElement();
+            builder.OpenElement(5, "header");
+            builder.AddAttribute(6, "class", "client-header");
+            builder.OpenElement(7, "button");
+            builder.AddAttribute(8, "class", "client-switch-btn");
+            builder.AddAttribute(9, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, SwitchMusicianAsync));
+            builder.AddAttribute(10, "title", "Switch musician");
+            builder.OpenElement(11, "i");
+            builder.AddAttribute(12, "class", "bi " + (RoleDisplay.Icon(_musician.Role)));
+            builder.AddAttribute(13, "style", "color: " + (RoleDisplay.Color(_musician.Role)));
+            builder.CloseElement();
+            builder.AddMarkupContent(14, "\n                ");
+            builder.OpenElement(15, "span");
+            builder.AddContent(16, _musician.Name);
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.AddMarkupContent(17, "\n            ");
+            builder.OpenElement(18, "div");
+            builder.AddAttribute(19, "class", "client-header-right");
+            builder.OpenComponent<TabletMidiMenu>(20);
+            builder.AddComponentParameter(21, "Midi", _midi);
+            builder.AddComponentParameter(22, "OnSelected", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, () => StateHasChanged()));
+            builder.AddComponentReferenceCapture(23, menu => { _midiMenu = (TabletMidiMenu)menu; });
+            builder.CloseComponent();
+            builder.AddMarkupContent(24, "\n\n                ");
+            builder.OpenElement(25, "span");
+            builder.AddAttribute(26, "class", "client-connection " + (_connected ? "connected" : "disconnected"));
+            builder.AddAttribute(27, "title", _connected ? "Connected" : "Reconnecting…");
+            builder.OpenElement(28, "i");
+            builder.AddAttribute(29, "class", "bi " + (_connected ? "bi-wifi" : "bi-wifi-off"));
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.AddMarkupContent(30, "\n\n        ");
+            builder.OpenComponent<TabletCueView>(31);
+            builder.AddComponentParameter(32, "Cue", _lastCue);
+            builder.AddComponentParameter(33, "Musician", _musician);
+            builder.AddComponentParameter(34, "Midi", _midi);
+            builder.AddComponentParameter(35, "PdfRedraw", _pdfRedraw);
+            builder.CloseComponent();
+            builder.CloseElement();
         }
     }
 

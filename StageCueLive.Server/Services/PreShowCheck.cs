@@ -256,7 +256,7 @@ public static class PreShowCheck
         // ---- MIDI: the device or the OSC target that makes the cue do
         //      anything. Two different faults, but both mean a cue that
         //      never reaches its device.
-        var midiProblems = items.Count;
+        var itemsBeforeMidi = items.Count;
         foreach (var group in cues
             .Where(c => c.cue.ActionType == ActionType.SendMidiViaServerOutput)
             .GroupBy(c => c.m))
@@ -288,7 +288,7 @@ public static class PreShowCheck
         var midiCueCount = cues.Count(c => c.cue.ActionType is ActionType.SendMidiViaServerOutput or ActionType.SendMidiViaOsc);
         // items.Count was taken just before the MIDI and OSC loops, so an unchanged count means
         // neither loop added anything; the Ok line appears only when there are MIDI cues at all.
-        if (midiCueCount > 0 && items.Count == midiProblems)
+        if (midiCueCount > 0 && items.Count == itemsBeforeMidi)
         {
             items.Add(new PreShowItem(CheckSeverity.Ok, "MIDI",
                 $"All MIDI devices and OSC targets are set ({midiCueCount} cues)."));

@@ -33,94 +33,94 @@ public class BackupPanel : ComponentBase, IAsyncDisposable
     private string? _progress;
     private string? _restoreFileName;
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "div");
-        __builder.AddAttribute(1, "class", "settings-section");
-        __builder.AddMarkupContent(2, "<div class=\"settings-section-header\"><h3>Backup &amp; restore</h3></div>\n\n    ");
-        __builder.AddMarkupContent(3, "<p class=\"hint-text\">\n        A backup is one .zip file with your setlists, musicians, settings and all PDF charts.\n        Use it as a safety copy before a gig, or to move Stage Cue Live to another computer.\n        The license key is not included - enter it again on the new computer.\n    </p>");
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "settings-section");
+        builder.AddMarkupContent(2, "<div class=\"settings-section-header\"><h3>Backup &amp; restore</h3></div>\n\n    ");
+        builder.AddMarkupContent(3, "<p class=\"hint-text\">\n        A backup is one .zip file with your setlists, musicians, settings and all PDF charts.\n        Use it as a safety copy before a gig, or to move Stage Cue Live to another computer.\n        The license key is not included - enter it again on the new computer.\n    </p>");
 
         if (_audio.Files > 0)
         {
-            __builder.OpenElement(4, "label");
-            __builder.AddAttribute(5, "class", "backup-audio-option");
+            builder.OpenElement(4, "label");
+            builder.AddAttribute(5, "class", "backup-audio-option");
 
-            __builder.OpenElement(6, "input");
-            __builder.AddAttribute(7, "type", "checkbox");
-            __builder.AddAttribute(8, "disabled", _busy);
-            __builder.AddAttribute(9, "checked", BindConverter.FormatValue(_includeAudio));
-            __builder.AddAttribute(10, "onchange",
+            builder.OpenElement(6, "input");
+            builder.AddAttribute(7, "type", "checkbox");
+            builder.AddAttribute(8, "disabled", _busy);
+            builder.AddAttribute(9, "checked", BindConverter.FormatValue(_includeAudio));
+            builder.AddAttribute(10, "onchange",
                 EventCallback.Factory.CreateBinder(this, value => _includeAudio = value, _includeAudio));
-            __builder.SetUpdatesAttributeName("checked");
-            __builder.CloseElement();
+            builder.SetUpdatesAttributeName("checked");
+            builder.CloseElement();
 
-            __builder.AddMarkupContent(11, "\n            ");
-            __builder.OpenElement(12, "span");
-            __builder.AddMarkupContent(13, "\n                Include all audio - ");
-            __builder.AddContent(14, _audio.Files);
-            __builder.AddContent(15, " stem(s), about ");
-            __builder.AddContent(16, Size(_audio.Bytes));
-            __builder.AddMarkupContent(17, "\n                ");
-            __builder.AddMarkupContent(18, "<span class=\"hint-text\">\n                    Needed to move your built-in songs to another computer. Takes a while. The\n                    prepared copies are left out; they are made again by themselves after a restore.\n                </span>");
-            __builder.CloseElement();
+            builder.AddMarkupContent(11, "\n            ");
+            builder.OpenElement(12, "span");
+            builder.AddMarkupContent(13, "\n                Include all audio - ");
+            builder.AddContent(14, _audio.Files);
+            builder.AddContent(15, " stem(s), about ");
+            builder.AddContent(16, Size(_audio.Bytes));
+            builder.AddMarkupContent(17, "\n                ");
+            builder.AddMarkupContent(18, "<span class=\"hint-text\">\n                    Needed to move your built-in songs to another computer. Takes a while. The\n                    prepared copies are left out; they are made again by themselves after a restore.\n                </span>");
+            builder.CloseElement();
 
-            __builder.CloseElement();
+            builder.CloseElement();
         }
 
-        __builder.OpenElement(19, "div");
-        __builder.AddAttribute(20, "class", "backup-actions");
+        builder.OpenElement(19, "div");
+        builder.AddAttribute(20, "class", "backup-actions");
 
-        __builder.OpenElement(21, "button");
-        __builder.AddAttribute(22, "class", "btn-primary");
-        __builder.AddAttribute(23, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, DownloadBackupAsync));
-        __builder.AddAttribute(24, "disabled", _busy);
-        __builder.AddMarkupContent(25, "<i class=\"bi bi-download\"></i> Download backup\n        ");
-        __builder.CloseElement();
+        builder.OpenElement(21, "button");
+        builder.AddAttribute(22, "class", "btn-primary");
+        builder.AddAttribute(23, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, DownloadBackupAsync));
+        builder.AddAttribute(24, "disabled", _busy);
+        builder.AddMarkupContent(25, "<i class=\"bi bi-download\"></i> Download backup\n        ");
+        builder.CloseElement();
 
         if (License.CanEdit)
         {
-            __builder.OpenElement(26, "label");
-            __builder.AddAttribute(27, "class", "btn-secondary backup-restore-button " + (_busy ? "backup-busy" : ""));
-            __builder.AddAttribute(28, "title", "Choose a backup .zip made by Stage Cue Live. Your current data is saved to a safety copy first.");
-            __builder.AddMarkupContent(29, "<i class=\"bi bi-upload\"></i> Restore from backup...\n                ");
+            builder.OpenElement(26, "label");
+            builder.AddAttribute(27, "class", "btn-secondary backup-restore-button " + (_busy ? "backup-busy" : ""));
+            builder.AddAttribute(28, "title", "Choose a backup .zip made by Stage Cue Live. Your current data is saved to a safety copy first.");
+            builder.AddMarkupContent(29, "<i class=\"bi bi-upload\"></i> Restore from backup...\n                ");
 
-            __builder.OpenElement(30, "input");
-            __builder.AddAttribute(31, "type", "file");
-            __builder.AddAttribute(32, "hidden");
-            __builder.AddAttribute(33, "accept", ".zip,application/zip");
-            __builder.AddAttribute(34, "onchange",
+            builder.OpenElement(30, "input");
+            builder.AddAttribute(31, "type", "file");
+            builder.AddAttribute(32, "hidden");
+            builder.AddAttribute(33, "accept", ".zip,application/zip");
+            builder.AddAttribute(34, "onchange",
                 EventCallback.Factory.Create<ChangeEventArgs>(this, OnRestoreFileSelectedAsync));
-            __builder.AddAttribute(35, "disabled", _busy);
-            __builder.AddElementReferenceCapture(36, reference => _restoreInput = reference);
-            __builder.CloseElement();
+            builder.AddAttribute(35, "disabled", _busy);
+            builder.AddElementReferenceCapture(36, reference => _restoreInput = reference);
+            builder.CloseElement();
 
-            __builder.CloseElement();
+            builder.CloseElement();
         }
         else
         {
-            __builder.AddMarkupContent(37, "<span class=\"hint-text\">Restoring is locked together with editing - downloading a backup always works.</span>");
+            builder.AddMarkupContent(37, "<span class=\"hint-text\">Restoring is locked together with editing - downloading a backup always works.</span>");
         }
 
-        __builder.CloseElement();
+        builder.CloseElement();
 
         if (_busy && _progress is not null)
         {
-            __builder.OpenElement(38, "p");
-            __builder.AddAttribute(39, "class", "backup-progress");
-            __builder.AddMarkupContent(40, "<i class=\"bi bi-spinner spin\"></i> ");
-            __builder.AddContent(41, _progress);
-            __builder.CloseElement();
+            builder.OpenElement(38, "p");
+            builder.AddAttribute(39, "class", "backup-progress");
+            builder.AddMarkupContent(40, "<i class=\"bi bi-spinner spin\"></i> ");
+            builder.AddContent(41, _progress);
+            builder.CloseElement();
         }
 
         if (!string.IsNullOrEmpty(_message))
         {
-            __builder.OpenElement(42, "p");
-            __builder.AddAttribute(43, "class", _isError ? "backup-error" : "backup-ok");
-            __builder.AddContent(44, _message);
-            __builder.CloseElement();
+            builder.OpenElement(42, "p");
+            builder.AddAttribute(43, "class", _isError ? "backup-error" : "backup-ok");
+            builder.AddContent(44, _message);
+            builder.CloseElement();
         }
 
-        __builder.CloseElement();
+        builder.CloseElement();
     }
 
     protected override void OnInitialized() => _audio = Backup.AudioSize();

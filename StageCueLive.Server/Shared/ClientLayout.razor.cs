@@ -8,8 +8,8 @@ namespace StageCueLive.Server.Shared;
 /// </summary>
 public class ClientLayout : LayoutComponentBase
 {
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.AddContent(0, Body);
+        builder.AddContent(0, Body);
     }
 }

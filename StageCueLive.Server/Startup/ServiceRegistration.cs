@@ -64,13 +64,13 @@ public static class ServiceRegistration
         services.AddSingleton<SongPlaybackTracker>();
         services.AddSingleton<TransportController>();
         services.AddHostedService<MdnsResponderService>();
-        services.Configure<MidiListenerOptions>(configuration.GetSection("Midi"));
+        services.Configure<MidiListenerOptions>(configuration.GetSection(MidiListenerOptions.SectionName));
         services.AddSingleton<MidiTriggerResolver>();
         services.AddSingleton<MidiListenerService>();
         // The listener is registered as a singleton first, and the hosted service resolves that
         // same instance so that others see the running listener.
         services.AddHostedService(sp => sp.GetRequiredService<MidiListenerService>());
-        services.Configure<MidiTransportOutputOptions>(configuration.GetSection("MidiOutput"));
+        services.Configure<MidiTransportOutputOptions>(configuration.GetSection(MidiTransportOutputOptions.SectionName));
         services.AddSingleton<MidiTransportOutputService>();
         // Same pattern as the MIDI listener: one instance serves both injection and hosting.
         services.AddHostedService(sp => sp.GetRequiredService<MidiTransportOutputService>());

@@ -44,37 +44,35 @@ public static class StartupMigrations
             logLevelSwitch.Current = levelParsed;
 
         // Data without a saved browsing position starts browsing at the current song and part.
-        var migrateStore = app.Services.GetRequiredService<IAppDataStore>();
         // Only fills a missing browsing song; a browsing position that is already saved is never
         // overwritten.
-        if (migrateStore.Current.BrowsingSongId is null && migrateStore.Current.CurrentSongId is not null)
+        if (store.Current.BrowsingSongId is null && store.Current.CurrentSongId is not null)
         {
-            migrateStore.Current.BrowsingSongId = migrateStore.Current.CurrentSongId;
-            migrateStore.Current.BrowsingPartId = migrateStore.Current.CurrentPartId;
-            migrateStore.NotifyChanged();
+            store.Current.BrowsingSongId = store.Current.CurrentSongId;
+            store.Current.BrowsingPartId = store.Current.CurrentPartId;
+            store.NotifyChanged();
         }
 
         // Songs with built-in audio: set their duration from their tracks and put their parts in order.
-        var assetsSync = app.Services.GetRequiredService<IAppDataStore>().Current;
-        int synced = assetsSync.SyncBuiltInDurations();
+        int synced = store.Current.SyncBuiltInDurations();
         if (synced > 0)
             app.Logger.LogInformation("Set the time of {Count} song(s) with audio to their longest track", synced);
-        int arranged = assetsSync.OrderBuiltInParts();
+        int arranged = store.Current.OrderBuiltInParts();
         if (arranged > 0)
             app.Logger.LogInformation("Put the parts of {Count} song(s) with audio in the order of their starts", arranged);
         // One save covers both repairs, and none happens when neither changed anything.
         if (synced > 0 || arranged > 0)
-            app.Services.GetRequiredService<IAppDataStore>().NotifyChanged();
+            store.NotifyChanged();
 
         // PDFs used to live in wwwroot/songs; create the storage's songs folder and copy over
         // the legacy files.
-        var assetsPdf = app.Services.GetRequiredService<ISongPdfStorage>();
+        var pdfStorage = app.Services.GetRequiredService<ISongPdfStorage>();
         // Created before the migration so that legacy files have a destination even on first run.
-        Directory.CreateDirectory(assetsPdf.SongsDirectory);
+        Directory.CreateDirectory(pdfStorage.SongsDirectory);
         // With no web root this becomes the relative path "songs".
         string legacyWebRoot = Path.Combine(app.Environment.WebRootPath ?? "", "songs");
-        int copied = SongPdfStorage.MigrateLegacySongs(legacyWebRoot, assetsPdf.SongsDirectory);
+        int copied = SongPdfStorage.MigrateLegacySongs(legacyWebRoot, pdfStorage.SongsDirectory);
         if (copied > 0)
-            app.Logger.LogInformation("Copied {Count} PDF file(s) from {Legacy} to {New}", copied, legacyWebRoot, assetsPdf.SongsDirectory);
+            app.Logger.LogInformation("Copied {Count} PDF file(s) from {Legacy} to {New}", copied, legacyWebRoot, pdfStorage.SongsDirectory);
     }
 }

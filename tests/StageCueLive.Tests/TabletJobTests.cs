@@ -91,7 +91,7 @@ public sealed class TabletJobTests(ServerFixture server)
         }
 
         Assert.Equal(2, messages.Count);
-        Assert.Equal(MusicianOscOutputService.Address, messages[0].Address);
+        Assert.Equal(MusicianOscOutputService.ControlChangeAddress, messages[0].Address);
         Assert.Equal(new object[] { 9, 20, 127 }, messages[0].Arguments);
         Assert.Equal(MusicianOscOutputService.ProgramChangeAddress, messages[1].Address);
         Assert.Equal(new object[] { 9, 3, -1, -1 }, messages[1].Arguments);

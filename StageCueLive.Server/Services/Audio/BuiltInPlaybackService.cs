@@ -555,7 +555,7 @@ public sealed class BuiltInPlaybackService : IDisposable
     {
         var tracks = song.Playback.Tracks.Select(t =>
             new TrackSpec(t.Id, _stems.CachePath(t.FileId, rate), t.Channels,
-                BuiltInPlaybackService.BuildMix(song.Playback, t, buses, outputs,
+                BuildMix(song.Playback, t, buses, outputs,
                     _store.Current.IsMusicianAway))).ToList();
         // An end is passed only when one is set; otherwise the engine plays to the end of the
         // file.

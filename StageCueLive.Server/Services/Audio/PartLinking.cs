@@ -6,7 +6,7 @@ namespace StageCueLive.Server.Services.Audio;
 public sealed record PartLinkSuggestion(Setlist Setlist, Song Song, PlaybackTrack Track, Musician Musician);
 
 /// <summary>
-/// "Name your tracks to link players" (SoundTrackPlayerStudio.md §4.1 #10).
+/// "Name your tracks to link players".
 /// When a user names a muted click/voice stem after a musician, suggest linking
 /// it to that musician's personal-monitor channel. Suggestion is the trigger;
 /// the host still confirms.

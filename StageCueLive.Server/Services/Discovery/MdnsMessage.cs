@@ -89,7 +89,7 @@ public static class MdnsMessage
         foreach (var address in addressList)
         {
             stream.Write(encodedName);
-            WriteUInt16(stream, 1);                   // type A
+            WriteUInt16(stream, (ushort)MdnsRecordType.A);
             WriteUInt16(stream, 0x8001);              // cache flush | IN class
             WriteUInt32(stream, 120);                 // TTL, seconds
             WriteUInt16(stream, 4);                   // rdlength

@@ -9,7 +9,7 @@ public class MdnsResponderService : BackgroundService
     /// <summary>
     /// Incoming names are compared with this without regard to case.
     /// </summary>
-    private const string HostName = "stagecuelive.local";
+    private const string HostName = SelfSignedCertificateProvider.MdnsHostName;
     private const int MdnsPort = 5353;
     private readonly IPAddress _multicastAddress;
 

@@ -10,6 +10,6 @@ public class MidiTransportOutputOptions
     /// <summary>
     /// Off by default; also needs a device name to send transport messages.
     /// </summary>
-    public bool Enabled { get; set; } = false;
-    public string? OutputDeviceName { get; set; } = null;
+    public bool Enabled { get; set; }
+    public string? OutputDeviceName { get; set; }
 }

@@ -2,7 +2,6 @@ using Melanchall.DryWetMidi.Common;
 using Melanchall.DryWetMidi.Core;
 using Melanchall.DryWetMidi.Multimedia;
 using Microsoft.Extensions.Options;
-using StageCueLive.Server.Services;
 using StageCueLive.Shared.Models;
 
 namespace StageCueLive.Server.Services.Midi;

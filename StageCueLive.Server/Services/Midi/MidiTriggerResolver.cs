@@ -1,4 +1,3 @@
-using StageCueLive.Server.Services;
 using StageCueLive.Shared.Models;
 
 namespace StageCueLive.Server.Services.Midi;

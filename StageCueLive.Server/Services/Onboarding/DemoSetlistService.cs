@@ -60,14 +60,14 @@ public class DemoSetlistService
         {
             // Musicians are matched by name, ignoring case, so a user musician called "demo
             // guitar" is reused as the demo player and keeps its own role.
-            var existingMusician = data.Musicians.FirstOrDefault(m =>
+            var demoMusician = data.Musicians.FirstOrDefault(m =>
                 string.Equals(m.Name, name, StringComparison.OrdinalIgnoreCase));
-            if (existingMusician is null)
+            if (demoMusician is null)
             {
-                existingMusician = new Musician { Name = name, Role = role };
-                data.Musicians.Add(existingMusician);
+                demoMusician = new Musician { Name = name, Role = role };
+                data.Musicians.Add(demoMusician);
             }
-            musicians.Add(existingMusician);
+            musicians.Add(demoMusician);
         }
 
         // Songs get Order 0 and 1 from songOrder, and parts get Order 0 and 1 from partIndex, in

@@ -3,7 +3,7 @@ using System.Net.Sockets;
 namespace StageCueLive.Server.Services.Osc;
 
 /// <summary>
-/// Sends a CC-Log or Program Change event, via OSC, to the Musician's IP/port - a *different
+/// Sends a Control Change, Program Change or note event, via OSC, to the Musician's IP/port - a *different
 /// destination* from the musician's own subscription port (the musician listens on one port, its
 /// subscriptions; it sends its MIDI-OSC output somewhere *else* (a VPT/MIDI Pipe or similar that
 /// sits on whatever MIDI port the synth is actually on - often MIDI *output*, since USB MIDI gear
@@ -12,10 +12,9 @@ namespace StageCueLive.Server.Services.Osc;
 public class MusicianOscOutputService
 {
     /// <summary>
-    /// The CC address has the plain name Address. The other message kinds use their own constants,
-    /// and the bridge tells the kinds apart only by these strings.
+    /// The bridge tells the message kinds apart only by these strings.
     /// </summary>
-    public const string Address = "/stagecue/cc";
+    public const string ControlChangeAddress = "/stagecue/cc";
     public const string ProgramChangeAddress = "/stagecue/pgm";
     public const string NoteOnAddress = "/stagecue/note_on";
     public const string NoteOffAddress = "/stagecue/note_off";
@@ -29,7 +28,7 @@ public class MusicianOscOutputService
 
     /// <summary>Fires and forgets one OSC message - <c>/stagecue/cc, int32 channel, int32 ccNumber, int32 ccValue</c> - to its own UDP socket each call; a transient per-call cost (no shared socket state), same trade-off as the tablet subscriptions so far.</summary>
     public virtual Task SendControlChangeAsync(string host, int port, int channel, int ccNumber, int ccValue) =>
-        SendAsync(host, port, Address, channel, ccNumber, ccValue);
+        SendAsync(host, port, ControlChangeAddress, channel, ccNumber, ccValue);
 
     /// <summary>Fires and forgets one OSC message - <c>/stagecue/pgm, int32 channel, int32 programNumber, int32 bankMsb (-1 = ignore), int32 bankLsb (-1 = ignore)</c>.</summary>
     public virtual Task SendProgramChangeAsync(string host, int port, int channel, int programNumber, int? bankMsb, int? bankLsb) =>
