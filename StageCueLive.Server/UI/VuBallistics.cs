@@ -11,7 +11,7 @@ namespace StageCueLive.Server.UI;
 public static class VuBallistics
 {
     /// <summary>
-    /// The meter's bottom: the -48 dB range here is the same 48 used in Lit.
+    /// The meter's bottom, and so its range in dB.
     /// </summary>
     public const float FloorDb = -48f;
     /// <summary>
@@ -24,7 +24,7 @@ public static class VuBallistics
         => Math.Max(levelDb, shownDb - FallPerFrame);
 
     /// <summary>The lit fraction of the meter this position shows, 0-1 ((db + 48) / 48, clamped both ways).</summary>
-    public static double Lit(float db) => Math.Clamp((db - FloorDb) / 48f, 0f, 1f);
+    public static double Lit(float db) => Math.Clamp((db - FloorDb) / -FloorDb, 0f, 1f);
 
     /// <summary>The background layer's width, as the markup percentage.</summary>
     public static string CoverPercent(float db)
