@@ -117,8 +117,9 @@ public sealed class EditingPageTests : IDisposable
     }
 
     [Fact]
-    public void Song_page_takes_a_typed_time_and_print_style_edits_parts_and_sets_a_cue_for_all_parts()
+    public async Task Song_page_takes_a_typed_time_and_print_style_edits_parts_and_sets_a_cue_for_all_parts()
     {
+        // The page re-renders on every store change, so each event is awaited until its handler ran.
         var robin = new Musician { Name = "Robin" };
         Data.Musicians.Add(robin);
         var verse = new SongPart { Name = "Verse", Order = 0 };
@@ -128,31 +129,31 @@ public sealed class EditingPageTests : IDisposable
         try
         {
             var page = _context.Render<TracksEditor>(p => p.Add(e => e.SetlistId, setlist.Id).Add(e => e.SongId, song.Id));
-            page.Find("input.duration-input").Change("4:05");
+            await page.Find("input.duration-input").ChangeAsync(new ChangeEventArgs { Value = "4:05" });
             Assert.Equal(245, song.DurationSeconds);
-            page.Find("input.duration-input").Change("7:7x");
+            await page.Find("input.duration-input").ChangeAsync(new ChangeEventArgs { Value = "7:7x" });
             Assert.Null(song.DurationSeconds);
-            page.Find("select.print-as-select").Change("separator");
+            await page.Find("select.print-as-select").ChangeAsync(new ChangeEventArgs { Value = "separator" });
             Assert.Equal((true, false), (song.IsBreak, song.NotPrinted));
 
-            page.Find("button[title='Give Robin a cue for Verse']").Click();
-            page.Find("select.cue-popup-type").Change(nameof(ActionType.OpenPdf));
-            page.Find("input.pdf-path-input").Change(" charts\\verse ");
+            await page.Find("button[title='Give Robin a cue for Verse']").ClickAsync(new());
+            await page.Find("select.cue-popup-type").ChangeAsync(new ChangeEventArgs { Value = nameof(ActionType.OpenPdf) });
+            await page.Find("input.pdf-path-input").ChangeAsync(new ChangeEventArgs { Value = " charts\\verse " });
             Assert.Equal("verse.pdf", verse.MusicianActions.Single().PdfPath);
             ClickAndConfirm(page.FindAll("button").First(b => b.TextContent.Contains("Use for all parts")),
                 "1 other part(s)", () => chorus.MusicianActions.Single().ActionType == ActionType.OpenPdf);
             Assert.Equal("verse.pdf", chorus.MusicianActions.Single().PdfPath);
-            page.Find("button[title='Close (Esc)']").Click();
+            await page.Find("button[title='Close (Esc)']").ClickAsync(new());
 
-            page.Find(".parts-section button.btn-primary").Click();            // Add part
-            page.FindAll("input.part-name-input")[^1].Change("Bridge");
+            await page.Find(".parts-section button.btn-primary").ClickAsync(new());            // Add part
+            await page.FindAll("input.part-name-input")[^1].ChangeAsync(new ChangeEventArgs { Value = "Bridge" });
             var bridge = song.Parts[^1];
             Assert.Equal(("Bridge", 2), (bridge.Name, bridge.Order));
-            page.FindAll("button[title='More: duplicate, delete']")[^1].Click();
-            page.Find(".part-menu button").Click();                            // Duplicate
+            await page.FindAll("button[title='More: duplicate, delete']")[^1].ClickAsync(new());
+            await page.Find(".part-menu button").ClickAsync(new());                            // Duplicate
             var copy = song.Parts[^1];
             Assert.Equal(("Bridge-copy", 3), (copy.Name, copy.Order));
-            page.FindAll("button[title='More: duplicate, delete']")[1].Click(); // Chorus
+            await page.FindAll("button[title='More: duplicate, delete']")[1].ClickAsync(new()); // Chorus
             ClickAndConfirm(page.Find(".part-menu button.danger"), "\"Chorus\"", () => !song.Parts.Contains(chorus));
             Assert.Equal([0, 1, 2], new[] { verse, bridge, copy }.Select(p => p.Order));
         }
